@@ -1,0 +1,80 @@
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+
+namespace WelroVio.Tests
+{
+    public class DataStorageTests
+    {
+        private static string ConfigPath()
+        {
+            TestEnv.Init();
+            string path = new DataStorage().GetFilePath("config.ini");
+            File.Delete(path);
+            return path;
+        }
+
+        [Fact]
+        public void SettingsAreWrittenEncodedAndReadBackAtTheNextStart()
+        {
+            string path = ConfigPath();
+            DataStorage first = new DataStorage();
+            first.EMail = "a@b";
+            first.Password = "pw";
+            first.GroundLoop = false;
+            first.DataRequestInterval = 7;
+            first.List_Aircraft = new List<string> { "Baron", "Mooney" };
+            first.SaveUserSettings();
+
+            string[] lines = File.ReadAllLines(path);
+            // Each character is written as its code plus 3, followed by a space.
+            Assert.Contains("GUID_1=100 67 101 ", lines);
+            Assert.Contains("GUID_2=115 122 ", lines);
+
+            DataStorage next = new DataStorage();
+            Assert.Equal("a@b", next.EMail);
+            Assert.Equal("pw", next.Password);
+            Assert.False(next.GroundLoop);
+            Assert.Equal(7, next.DataRequestInterval);
+            Assert.Equal(new List<string> { "Baron", "Mooney" }, next.List_Aircraft);
+        }
+
+        [Fact]
+        public void NothingIsWrittenWithoutAnAccount()
+        {
+            string path = ConfigPath();
+            DataStorage data = new DataStorage();
+            data.EMail = "a@b";
+            data.Password = "";
+            data.SaveUserSettings();
+            Assert.False(File.Exists(path));
+        }
+
+        [Fact]
+        public void AutoCallsignSpeaksTheTailAfterTheCut()
+        {
+            TestEnv.Init();
+            DataStorage data = new DataStorage();
+            Assert.Equal("Skyhawk-Alpha-Zulu", data.AutoCallsign(3, "N123AZ", "Skyhawk"));
+            // Separators are dropped after the length check, and letters are upper-cased.
+            Assert.Equal("Baron-Three-Alpha-Zulu", data.AutoCallsign(4, "n-3az", "Baron"));
+            Assert.Equal("", data.AutoCallsign(3, "N-123AZ", "Skyhawk"));
+        }
+
+        [Fact]
+        public void GlobalizerTakesInvariantAndCommaInput()
+        {
+            TestEnv.Init();
+            using (Globalizer g = new Globalizer(null))
+            {
+                Assert.Equal(124.85f, g.Parse("124.850", out string sDot));
+                Assert.Equal("124.850", sDot);
+                Assert.Equal(118.3f, g.Parse("118,3", out string sComma));
+                Assert.Equal("118.300", sComma);
+                Assert.Equal(0f, g.Parse("COM", out string sBad));
+                Assert.Equal("000.000", sBad);
+                Assert.Equal(121.5f, g.FloatParse("121,5"));
+            }
+        }
+    }
+}
