@@ -156,6 +156,7 @@ namespace WelroVio
                     m_simConnect.OnRecvSimobjectData += new SimConnect.RecvSimobjectDataEventHandler(OnRcvSimObjectData);
 
                     SimDataInit();  // Establish Initial simvars
+                    m_trfManager?.SimTrafficInit();  // a link made by a retry needs the traffic definitions too
                     c= true;
                 }
             }
