@@ -58,7 +58,7 @@ namespace WelroVio
                     Joystick oJoy = new Joystick(m_directInput, device.InstanceGuid);
                     oObj = new USBDeviceObject(iBaseID, device, oJoy, Logger);
 
-                    oObj.ButtonChanged += new OnButtonChanged(OnButton_Changed);
+                    oObj.ButtonChanged += new USBDeviceObject.OnButtonChanged(OnButton_Changed);
                     m_ActDeviceList.Add(oObj);                                                  // Add New USB Device to Listing
                     iBaseID += 10;
                 }
@@ -79,15 +79,15 @@ namespace WelroVio
             else
             {
                 // Each event fires only if it has subscribers.
-                if (type == (int)USBDeviceObject.DEF_TYPE.NONE) return;                                         // Not assigned to action
-                if (type == (int)USBDeviceObject.DEF_TYPE.RADIO_TRANSMISSION && Event_PTTChanged != null) Event_PTTChanged(state);
-                if (type == (int)USBDeviceObject.DEF_TYPE.INTERCOM_TRANSMISSION && Event_PTTIntercom != null) Event_PTTIntercom(state);
+                if (type == (int)USBDeviceObject.DEF_TYPE.UNDEF) return;                                         // Not assigned to action
+                if (type == (int)USBDeviceObject.DEF_TYPE.PTT && Event_PTTChanged != null) Event_PTTChanged(state);
+                if (type == (int)USBDeviceObject.DEF_TYPE.Intercom && Event_PTTIntercom != null) Event_PTTIntercom(state);
                 // Next and previous both go to one handler with 1 as the first argument. The type
                 // tells the two apart.
-                if ((type == (int)USBDeviceObject.DEF_TYPE.INTERCOM_NEXT || type == (int)USBDeviceObject.DEF_TYPE.INTERCOM_PREV) && Event_SWTIntercom != null)
+                if ((type == (int)USBDeviceObject.DEF_TYPE.ISwitch || type == (int)USBDeviceObject.DEF_TYPE.IToggle) && Event_SWTIntercom != null)
                     Event_SWTIntercom(1, type, state);
                 // The type is passed as the index so the handler can tell toggle from switch.
-                if ((type == (int)USBDeviceObject.DEF_TYPE.TOPMOST_TOGGLE || type == (int)USBDeviceObject.DEF_TYPE.TOPMOST_SWITCH) && Event_SWTTopMost != null)
+                if ((type == (int)USBDeviceObject.DEF_TYPE.TMtoggle || type == (int)USBDeviceObject.DEF_TYPE.TMswitch) && Event_SWTTopMost != null)
                     Event_SWTTopMost(type, state);
             }
         }

@@ -1,0 +1,61 @@
+// Stand-in for System.Management (WMI), whose Mono version throws NotImplementedException from
+// ManagementObjectSearcher.Get(): answers "... FROM Win32_BaseBoard" with one row whose
+// SerialNumber is the board serial Linux shows in /sys/class/dmi/id/board_serial, and with no
+// rows when that file cannot be read (it is usually readable by root only) or is empty.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace System.Management
+{
+    /// <summary>
+    /// Runs a WMI query; only the Win32_BaseBoard class is known.
+    /// </summary>
+    public class ManagementObjectSearcher
+    {
+        private const string m_sBoardSerialPath = "/sys/class/dmi/id/board_serial";
+        private string m_sQuery;
+
+        public ManagementObjectSearcher(string queryString)
+        {
+            m_sQuery = queryString;
+        }
+
+        public IEnumerable<ManagementObject> Get()
+        {
+            if (m_sQuery.IndexOf("Win32_BaseBoard", StringComparison.OrdinalIgnoreCase) < 0)
+                throw new NotSupportedException("Only Win32_BaseBoard is known here: " + m_sQuery);
+
+            List<ManagementObject> rows = new List<ManagementObject>();
+            string serial = "";
+            try
+            {
+                serial = File.ReadAllText(m_sBoardSerialPath).Trim();
+            }
+            catch (Exception)
+            {
+            }
+            if (serial.Length > 0) rows.Add(new ManagementObject("SerialNumber", serial));
+            return rows;
+        }
+    }
+
+    /// <summary>
+    /// One result row: its properties by name.
+    /// </summary>
+    public class ManagementObject
+    {
+        private Dictionary<string, object> m_properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+
+        internal ManagementObject(string name, object value)
+        {
+            m_properties[name] = value;
+        }
+
+        /// <summary>Throws KeyNotFoundException for a property the row does not have.</summary>
+        public object this[string propertyName]
+        {
+            get { return m_properties[propertyName]; }
+        }
+    }
+}
