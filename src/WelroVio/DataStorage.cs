@@ -191,6 +191,7 @@ namespace WelroVio
             SetSegment("SPR_GUID", SpeakerID);
             SetSegment("MIC_NAME", MicrophoneName);
             SetSegment("MIC_GUID", Microphone_GUID);
+            SetSegment("PRIMARY_URL", PrimaryURL);
             SetSegment("INDEX_SVR_URL", ATC_ServerURLIndex.ToString());
 
             SetSegment("IS_STUDENT", BeginMode.ToString());
@@ -238,6 +239,7 @@ namespace WelroVio
             SpeakerID = GetSegment("SPR_GUID", SpeakerID);
             MicrophoneName = GetSegment("MIC_NAME", MicrophoneName);
             Microphone_GUID = GetSegment("MIC_GUID", Microphone_GUID);
+            PrimaryURL = GetSegment("PRIMARY_URL", PrimaryURL);
             ATC_ServerURLIndex = GetSegment_Int("INDEX_SVR_URL", ATC_ServerURLIndex);
 
             BeginMode = GetSegment_Bool("IS_STUDENT", BeginMode);
