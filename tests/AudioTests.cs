@@ -1,0 +1,278 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using NAudio.Utils;
+using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
+using Xunit;
+
+namespace WelroVio.Tests
+{
+    /// <summary>
+    /// J3's recording, J11's sound effects and the radio players' rules, through SpeechManager and
+    /// SoundManager as the program makes them. What was played is read back from speaker/.
+    /// </summary>
+    public class AudioTests
+    {
+        // J3: the push-to-talk recording becomes HoldAudio.wav, an MP3 and its Base64.
+        [Fact]
+        public void Ptt_RecordingBecomesWavMp3AndBase64()
+        {
+            TestEnv.Init();
+            // A 22.05 kHz stereo microphone, recorded as 8 kHz mono and boosted four times.
+            WaveFileWriter.CreateWaveFile(TestEnv.File("microphone.wav"), Tone(22050, 2, 0.05, 2.0).ToWaveProvider16());
+            DataStorage data = new DataStorage();
+            SpeechManager speech = data.ExpSpeech ? (SpeechManager)new SpeechManager_Windows(data) : new SpeechManager_Azure(data);
+
+            try
+            {
+                speech.StartRecording(1, "118.300");
+                Thread.Sleep(800);
+                speech.StopRecording();
+            }
+            finally
+            {
+                File.Delete(TestEnv.File("microphone.wav"));
+            }
+
+            using (WaveFileReader wav = new WaveFileReader(TestEnv.File(speech.GetAudioWav)))
+            {
+                Assert.Equal(8000, wav.WaveFormat.SampleRate);
+                Assert.Equal(1, wav.WaveFormat.Channels);
+                Assert.InRange(wav.TotalTime.TotalSeconds, 0.7, 1.3);
+                Assert.InRange(Rms(wav), 0.11, 0.17);   // 0.2 / sqrt(2)
+            }
+
+            byte[] mp3 = Convert.FromBase64String(speech.GetBase64);
+            Assert.Equal(speech.GetMP3MemoryStream.ToArray(), mp3);
+            byte[] file = File.ReadAllBytes(TestEnv.File(speech.GetAudioMP3));
+            Assert.True(file.Length > 0 && file.Length <= mp3.Length);
+            Assert.Equal(file, mp3.Take(file.Length).ToArray());
+
+            string decoded = TestEnv.File("decoded.mp3");
+            File.WriteAllBytes(decoded, mp3);
+            using (Mp3FileReader reader = new Mp3FileReader(decoded))
+            {
+                Assert.Equal(8000, reader.WaveFormat.SampleRate);
+                Assert.InRange(reader.TotalTime.TotalSeconds, 0.7, 1.6);
+                Assert.InRange(Rms(reader), 0.08, 0.2);
+            }
+        }
+
+        // J11: mic click, ground-loop hum and buzzer through SoundManager and SoundMgr_Standard.
+        [Fact]
+        public void SoundEffects_PlayToTheSpeaker()
+        {
+            SoundManager sound = NewSoundManager(out HashSet<string> before);
+
+            sound.PlayMic_Squelch();
+            Assert.True(sound.IsWavPlaying());
+            Wait(() => !sound.IsWavPlaying());
+            sound.StartPlay_GroundLoop();
+            Thread.Sleep(1000);
+            sound.Stop_GroundLoop();
+            Thread.Sleep(300);
+            sound.PlayBuzzer();
+            Wait(() => !sound.IsWavPlaying());
+
+            List<WaveInfo> played = NewFiles(before);
+            Assert.Equal(3, played.Count);
+            Assert.Equal(11025, played[0].Rate);                  // squelch_burst.wav, once
+            Assert.InRange(played[0].Seconds, 0.35, 0.45);
+            Assert.Equal(11025, played[1].Rate);                  // ground_loop.wav, looped until stopped
+            Assert.InRange(played[1].Seconds, 0.9, 1.3);
+            Assert.Equal(44100, played[2].Rate);                  // buzz.mp3
+        }
+
+        // J3/J4: a reply's audio URL queued on COM1 plays to the speaker; while the transmit lock
+        // is set, chatter is dropped, not kept for later.
+        [Fact]
+        public void UrlAudio_PlaysOnCom1_ChatterDroppedWhileTransmitting()
+        {
+            using (AudioServer server = new AudioServer())
+            {
+                string reply = server.Add("reply.wav", 16000, 0.5);
+                string chatter = server.Add("chatter.wav", 11025, 0.5);
+                SoundManager sound = NewSoundManager(out HashSet<string> before);
+
+                sound.Transmitter_Lock(true, 1);
+                sound.PlayAudio_URL(1, "121.500", chatter, "chatter: N123AB ready to taxi");
+                Thread.Sleep(700);
+                sound.Transmitter_Lock(false, 1);
+                Thread.Sleep(700);
+                Assert.Empty(NewFiles(before));
+
+                sound.PlayAudio_URL(1, "118.300", reply, "");
+                Assert.Equal("118.300", sound.GetFrequency(1));
+                Wait(() => NewFileCount(before) == 1 && sound.GetFrequency(1) == "");
+
+                WaveInfo played = NewFiles(before).Single();
+                Assert.Equal(16000, played.Rate);
+                Assert.InRange(played.Seconds, 0.49, 0.51);
+            }
+        }
+
+        // J4: ATC audio cancels the chatter queued on its radio, the one playing included.
+        [Fact]
+        public void UrlAudio_AtcCancelsQueuedChatter()
+        {
+            using (AudioServer server = new AudioServer())
+            {
+                string chatter1 = server.Add("chatter1.wav", 8000, 1.5);
+                string chatter2 = server.Add("chatter2.wav", 11025, 0.5);
+                string atc = server.Add("atc.wav", 16000, 0.5);
+                SoundManager sound = NewSoundManager(out HashSet<string> before);
+
+                sound.PlayAudio_URL(1, "121.500", chatter1, "chatter: N123AB ready to taxi");
+                sound.PlayAudio_URL(1, "121.500", chatter2, "chatter: N456CD holding short");
+                Wait(() => NewFileCount(before) == 1);
+                sound.PlayAudio_URL(1, "118.300", atc, "");
+                Wait(() => NewFileCount(before) == 2);
+                Wait(() => sound.GetFrequency(1) == "");
+
+                List<WaveInfo> played = NewFiles(before);
+                Assert.Equal(2, played.Count);
+                Assert.Equal(8000, played[0].Rate);
+                Assert.True(played[0].Seconds < 1.0, "the playing chatter is cut short");
+                Assert.Equal(16000, played[1].Rate);              // the second chatter never plays
+                Assert.InRange(played[1].Seconds, 0.49, 0.51);
+            }
+        }
+
+        // ---- helpers ----------------------------------------------------------------------
+
+        private class WaveInfo
+        {
+            public int Rate;
+            public double Seconds;
+        }
+
+        private static string Speaker { get { return TestEnv.File("speaker"); } }
+
+        /// <summary>A SoundManager as the program makes it, once its priming sound has played.</summary>
+        private static SoundManager NewSoundManager(out HashSet<string> before)
+        {
+            TestEnv.Init();
+            DataStorage data = new DataStorage();
+            SoundManager sound = new SoundManager(data, data.MasterLog);
+            Wait(() => !sound.IsWavPlaying());
+            Thread.Sleep(100);
+            before = new HashSet<string>(Directory.Exists(Speaker) ? Directory.GetFiles(Speaker) : new string[0]);
+            return sound;
+        }
+
+        private static int NewFileCount(HashSet<string> before)
+        {
+            return Directory.Exists(Speaker) ? Directory.GetFiles(Speaker).Count(f => !before.Contains(f)) : 0;
+        }
+
+        /// <summary>The files played since, in the order they were started.</summary>
+        private static List<WaveInfo> NewFiles(HashSet<string> before)
+        {
+            if (!Directory.Exists(Speaker)) return new List<WaveInfo>();
+            return Directory.GetFiles(Speaker).Where(f => !before.Contains(f))
+                .OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f).Split('_').Last()))
+                .Select(f =>
+                {
+                    using (WaveFileReader r = new WaveFileReader(f))
+                    {
+                        return new WaveInfo { Rate = r.WaveFormat.SampleRate, Seconds = r.TotalTime.TotalSeconds };
+                    }
+                }).ToList();
+        }
+
+        private static void Wait(Func<bool> done)
+        {
+            DateTime end = DateTime.Now.AddSeconds(10);
+            while (!done())
+            {
+                Assert.True(DateTime.Now < end, "timed out");
+                Thread.Sleep(20);
+            }
+        }
+
+        private static ISampleProvider Tone(int rate, int channels, double gain, double seconds)
+        {
+            return new SignalGenerator(rate, channels) { Frequency = 440, Gain = gain }.Take(TimeSpan.FromSeconds(seconds));
+        }
+
+        private static double Rms(WaveStream stream)
+        {
+            ISampleProvider samples = stream.ToSampleProvider();
+            float[] buffer = new float[4096];
+            double sum = 0;
+            long count = 0;
+            int read;
+            while ((read = samples.Read(buffer, 0, buffer.Length)) > 0)
+            {
+                for (int i = 0; i < read; i++) sum += buffer[i] * buffer[i];
+                count += read;
+            }
+            return Math.Sqrt(sum / Math.Max(1, count));
+        }
+
+        /// <summary>Serves WAV tones on loopback, as the ATC server serves reply audio.</summary>
+        private class AudioServer : IDisposable
+        {
+            private readonly HttpListener m_listener = new HttpListener();
+            private readonly Dictionary<string, byte[]> m_files = new Dictionary<string, byte[]>();
+            private readonly string m_prefix;
+
+            public AudioServer()
+            {
+                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                m_prefix = "http://127.0.0.1:" + port + "/";
+                m_listener.Prefixes.Add(m_prefix);
+                m_listener.Start();
+                new Thread(Serve) { IsBackground = true }.Start();
+            }
+
+            public string Add(string name, int rate, double seconds)
+            {
+                MemoryStream ms = new MemoryStream();
+                using (WaveFileWriter w = new WaveFileWriter(new IgnoreDisposeStream(ms), new WaveFormat(rate, 16, 1)))
+                {
+                    byte[] pcm = new byte[(int)(rate * seconds) * 2];
+                    int n = Tone(rate, 1, 0.2, seconds).ToWaveProvider16().Read(pcm, 0, pcm.Length);
+                    w.Write(pcm, 0, n);
+                }
+                lock (m_files) m_files[name] = ms.ToArray();
+                return m_prefix + "audio/" + name;
+            }
+
+            private void Serve()
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext c = m_listener.GetContext();
+                        byte[] body;
+                        lock (m_files) m_files.TryGetValue(Path.GetFileName(c.Request.Url.AbsolutePath), out body);
+                        c.Response.StatusCode = body == null ? 404 : 200;
+                        c.Response.ContentType = "audio/wav";
+                        if (body != null) c.Response.OutputStream.Write(body, 0, body.Length);
+                        c.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                    // the listener was stopped
+                }
+            }
+
+            public void Dispose()
+            {
+                m_listener.Stop();
+                m_listener.Close();
+            }
+        }
+    }
+}
