@@ -20,7 +20,7 @@ namespace WelroVio
         private string m_sSource = "";
         private string m_sRspDBG = "";
         private string m_sRspDist = "";
-        private string m_sRspErr = "";
+        private string m_sRspErr = null;
         private string m_sPingRate = "";
         private Dictionary<String,JsonElement> m_subElements = null;
         private int     m_iRspCOM = 0;
