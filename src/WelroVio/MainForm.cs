@@ -328,7 +328,7 @@ namespace WelroVio
         }
 
         //* *******************************
-        private void btnReset_Click(object sender, EventArgs e)
+        internal void btnReset_Click(object sender, EventArgs e)
         {
             Thread t = new Thread(() =>
             {
