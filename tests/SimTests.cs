@@ -1,5 +1,5 @@
 using System;
-using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -52,11 +52,11 @@ namespace WelroVio.Tests
             return (string)entries.FirstOrDefault(e => (string)e["Name"] == name)?["Data"];
         }
 
-        /// <summary>TrafficManager's aircraft list (internal types, read by reflection).</summary>
-        private static IList Traffic(SimManager sim)
+        /// <summary>TrafficManager's aircraft list.</summary>
+        private static List<AircraftObj> Traffic(SimManager sim)
         {
             object trf = typeof(SimManager).GetField("m_trfManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sim);
-            return (IList)trf.GetType().GetMethod("GetTrafficList").Invoke(trf, null);
+            return ((TrafficManager)trf).GetTrafficList();
         }
 
         [Fact]
@@ -129,10 +129,8 @@ namespace WelroVio.Tests
         [Fact]
         public void FlightStatus_ParkedUpTo30FeetAboveGround()
         {
-            IList traffic = Traffic(Start(User + AI(101, "A", 47.46, 30) + AI(102, "B", 47.46, 31), 4));
-            int[] status = traffic.Cast<object>().OrderBy(a => (int)a.GetType().GetProperty("Index").GetValue(a))
-                .Select(a => (int)a.GetType().GetProperty("FlightStatus").GetValue(a)).ToArray();
-            Assert.Equal(new[] { 1, 2 }, status);   // TrafficManager.PARKED, AIRBORNE
+            List<AircraftObj> traffic = Traffic(Start(User + AI(101, "A", 47.46, 30) + AI(102, "B", 47.46, 31), 4));
+            Assert.Equal(new[] { TrafficManager.PARKED, TrafficManager.AIRBORNE }, traffic.OrderBy(a => a.Index).Select(a => a.FlightStatus));
         }
     }
 }
