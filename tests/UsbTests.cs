@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace WelroVio.Tests
+{
+    /// <summary>
+    /// J9: game-controller buttons, held in controllers.txt, drive the events MainForm hooks.
+    /// </summary>
+    public class UsbTests
+    {
+        /// <summary>
+        /// A controller whose .dat assigns buttons to PTT, intercom PTT, intercom switch and
+        /// top-most toggle raises each event on the button's edges; BlockEvents raises nothing.
+        /// </summary>
+        [Fact]
+        public void AssignedButtonsDrivePttIntercomAndTopMost()
+        {
+            TestEnv.Init();
+            Guid guid = Guid.NewGuid();
+            // The .dat the user writes: name, GUID, then "button:type" lines.
+            File.WriteAllLines(DatPath(guid), new[] { "10  Stick", guid.ToString(), "5:1", "6:2", "7:3", "9:6" });
+            Controllers(guid, "Joystick", "");
+
+            USBDeviceManager usb = new USBDeviceManager(new DataStorage().MasterLog);
+            ConcurrentQueue<string> events = new ConcurrentQueue<string>();
+            usb.Event_PTTChanged += (b) => events.Enqueue("PTT " + b);
+            usb.Event_PTTIntercom += (b) => events.Enqueue("IC " + b);
+            usb.Event_SWTIntercom += (f, s, b) => events.Enqueue(string.Format("ICSW {0} {1} {2}", f, s, b));
+            usb.Event_SWTTopMost += (i, b) => events.Enqueue(string.Format("TM {0} {1}", i, b));
+            try
+            {
+                USBDeviceObject dev = Assert.Single(usb.GetDeviceList());
+                Controllers(guid, "Joystick", "5");
+                Assert.Equal(new[] { "PTT True" }, Take(events, 1));
+                Controllers(guid, "Joystick", "");
+                Assert.Equal(new[] { "PTT False" }, Take(events, 1));
+
+                Controllers(guid, "Joystick", "6 7 9");
+                List<string> got = Take(events, 3);
+                got.Sort();
+                Assert.Equal(new[] { "IC True", "ICSW 1 3 True", "TM 6 True" }, got);
+
+                usb.BlockEvents = true;
+                Controllers(guid, "Joystick", "5");
+                WaitDown(dev, 5, true);
+                Controllers(guid, "Joystick", "");
+                WaitDown(dev, 5, false);
+                Assert.Empty(events);
+            }
+            finally
+            {
+                Stop(usb);
+            }
+        }
+
+        /// <summary>
+        /// AssignButton writes the .dat that a new USBDeviceObject loads; a mouse's first two
+        /// buttons are never read, its third is.
+        /// </summary>
+        [Fact]
+        public void AssignButtonSavesAndMouseSkipsFirstTwoButtons()
+        {
+            TestEnv.Init();
+            Guid guid = Guid.NewGuid();
+            Controllers(guid, "Mouse", "");
+            LogManager log = new DataStorage().MasterLog;
+
+            USBDeviceObject first = Assert.Single(new USBDeviceManager(log).GetDeviceList());
+            first.AssignButton(1, (int)USBDeviceObject.DEF_TYPE.PTT);
+            first.AssignButton(2, (int)USBDeviceObject.DEF_TYPE.PTT);
+            Assert.Equal(new[] { "10  USB Mouse", guid.ToString(), "1:1", "2:1" }, File.ReadAllLines(DatPath(guid)));
+
+            USBDeviceManager usb = new USBDeviceManager(log);
+            ConcurrentQueue<string> events = new ConcurrentQueue<string>();
+            usb.Event_PTTChanged += (b) => events.Enqueue("PTT " + b);
+            try
+            {
+                USBDeviceObject dev = Assert.Single(usb.GetDeviceList());
+                Assert.Equal((int)USBDeviceObject.DEF_TYPE.PTT, dev.GetButtonType(1));
+
+                Controllers(guid, "Mouse", "0 1 2");
+                WaitDown(dev, 2, true);
+                int type;
+                Assert.False(dev.IsButtonDown(1, out type));
+                Assert.Equal(new[] { "PTT True" }, Take(events, 1));
+                Assert.Empty(events);
+            }
+            finally
+            {
+                Stop(usb);
+            }
+        }
+
+        private static string DatPath(Guid guid)
+        {
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WelroVio");
+            Directory.CreateDirectory(folder);
+            return Path.Combine(folder, guid + ".dat");
+        }
+
+        private static void Controllers(Guid guid, string type, string held)
+        {
+            File.WriteAllText(TestEnv.File("controllers.txt"), string.Format("{0} | {1} | {2} | {3}\n", guid, type, type == "Mouse" ? "USB Mouse" : "Stick", held));
+        }
+
+        /// <summary>The next n events, failing after 3 s.</summary>
+        private static List<string> Take(ConcurrentQueue<string> events, int n)
+        {
+            List<string> got = new List<string>();
+            DateTime end = DateTime.Now.AddSeconds(3);
+            string e;
+            while (got.Count < n && DateTime.Now < end)
+            {
+                if (events.TryDequeue(out e)) got.Add(e);
+                else Thread.Sleep(20);
+            }
+            return got;
+        }
+
+        private static void WaitDown(USBDeviceObject dev, int index, bool down)
+        {
+            int type;
+            DateTime end = DateTime.Now.AddSeconds(3);
+            while (dev.IsButtonDown(index, out type) != down && DateTime.Now < end) Thread.Sleep(20);
+            Assert.Equal(down, dev.IsButtonDown(index, out type));
+        }
+
+        /// <summary>Ends the scanner threads (nothing assigned stops them) and removes the controllers.</summary>
+        private static void Stop(USBDeviceManager usb)
+        {
+            foreach (USBDeviceObject dev in usb.GetDeviceList())
+            {
+                dev.ButtonReset();
+                dev.Restart_Scanner();
+            }
+            File.Delete(TestEnv.File("controllers.txt"));
+        }
+    }
+}
