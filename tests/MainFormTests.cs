@@ -75,6 +75,18 @@ namespace WelroVio.Tests
         }
 
         [Fact]
+        public void CredentialsEnteredInTheWindowAreSavedAtClose()
+        {
+            MainForm form = Start(null);
+            form.txtEmail.Text = "pilot@example.com";
+            form.txtPassword.Text = "pw";
+            form.Close();
+            DataStorage next = new DataStorage();
+            Assert.Equal("pilot@example.com", next.EMail);
+            Assert.Equal("pw", next.Password);
+        }
+
+        [Fact]
         public void AtisPlaysWhenTunedAndStopsOnRetune()
         {
             using (MainForm form = Start("COM ACTIVE FREQUENCY:1=119.900;COM ACTIVE FREQUENCY:2=121.300"))

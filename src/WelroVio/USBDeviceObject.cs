@@ -235,6 +235,7 @@ namespace WelroVio
                 // m_bScanState becomes true only once Scanner runs, not here.
                 m_ScanThread = new Thread(Scanner);
                 m_ScanThread.Name = m_GUID.ToString();
+                m_ScanThread.IsBackground = true;                 // ends with the program
                 // The argument is ignored by Scanner.
                 m_ScanThread.Start("placeHolder");
             }
