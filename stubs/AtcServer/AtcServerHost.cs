@@ -41,12 +41,13 @@ namespace AtcServer
         private Dictionary<string, List<string[]>> m_history = new Dictionary<string, List<string[]>>();
         private List<string[]> m_stations = new List<string[]>();
 
-        /// <summary>Reads stations.txt (ident lat lon frequency) beside the assembly.</summary>
+        /// <summary>Reads stations.txt (ident lat lon frequency) from the assembly's folder.</summary>
         public AtcServerHost(int port)
         {
             m_iPort = port;
             m_sAudioDir = Path.Combine(Path.GetTempPath(), "atcserver-" + port);
-            string sFile = Path.Combine(Path.GetDirectoryName(typeof(AtcServerHost).Assembly.Location), "stations.txt");
+            // CodeBase: the folder the assembly was built into, also when a test runner shadow-copies it.
+            string sFile = Path.Combine(Path.GetDirectoryName(new Uri(typeof(AtcServerHost).Assembly.CodeBase).LocalPath), "stations.txt");
             if (!File.Exists(sFile)) return;
             foreach (string line in File.ReadAllLines(sFile))
             {
@@ -73,6 +74,12 @@ namespace AtcServer
             m_listener.Close();
             m_listener = null;
             try { Directory.Delete(m_sAudioDir, true); } catch (Exception) { }
+        }
+
+        /// <summary>How many exchanges the account's history holds.</summary>
+        public int HistoryCount(string sEmail)
+        {
+            lock (m_history) return m_history.TryGetValue(Key(sEmail), out List<string[]> hist) ? hist.Count : 0;
         }
 
         private void Listen(HttpListener listener)

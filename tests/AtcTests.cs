@@ -1,0 +1,198 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using System.Threading;
+using System.Windows.Forms;
+using AtcServer;
+using Xunit;
+
+namespace WelroVio.Tests
+{
+    /// <summary>
+    /// ATCServer against the ATC server stand-in on a free loopback port (J3, J4, J10), and the
+    /// ReplyManager rules they rest on.
+    /// </summary>
+    public class AtcTests
+    {
+        private const string Simulator =
+            "TITLE=Cessna Skyhawk\nATC ID=N123AB\nPLANE LATITUDE=47.45\nPLANE LONGITUDE=-122.31\nINDICATED ALTITUDE=433\n" +
+            "TRANSPONDER CODE:1=1200\nCOM ACTIVE FREQUENCY:1=118.000\nCOM ACTIVE FREQUENCY:2=119.900\n" +
+            "COM TRANSMIT:1=0\nCOM TRANSMIT:2=1\nCOM RECEIVE:1=1\nCOM RECEIVE:2=1\n" +
+            "COM ACTIVE FREQ IDENT:2=KSEA\nCOM ACTIVE FREQ TYPE:2=TWR\n" +
+            "AMBIENT WIND DIRECTION=340\nAMBIENT WIND VELOCITY=8\nSEA LEVEL PRESSURE=1013\n" +
+            "AI 101 ATC ID=N456CD\nAI 101 PLANE LATITUDE=47.46\nAI 101 PLANE LONGITUDE=-122.30\n";
+
+        /// <summary>The stand-in on a free port, and the main window pointed at it by config.ini.</summary>
+        private sealed class Rig : IDisposable
+        {
+            public AtcServerHost Host;
+            public MainForm Form;
+
+            public Rig()
+            {
+                TestEnv.Init();
+                TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+                free.Start();
+                int port = ((IPEndPoint)free.LocalEndpoint).Port;
+                free.Stop();
+                Host = new AtcServerHost(port);
+                Host.Start();
+
+                File.WriteAllText(TestEnv.File("simulator.txt"), Simulator);
+                File.WriteAllText(new DataStorage().GetFilePath("config.ini"), "PRIMARY_URL=http://127.0.0.1:" + port + "\nINDEX_SVR_URL=0\n");
+                Form = new MainForm();
+                Form.m_dataManager.EMail = "pilot@example.com";
+                Form.m_dataManager.ShortCallsign = "Skyhawk Three-Alpha-Bravo";
+                // Ten passes: the aircraft's data and (every fourth pass) its traffic arrive.
+                for (int i = 0; i < 10; i++)
+                {
+                    Form.simConnection.RequestSimulatorData();
+                    Thread.Sleep(20);
+                }
+            }
+
+            /// <summary>A request as MainForm sends it, on the radio and frequency it had.</summary>
+            public void Send(MainForm.SRC_TYPE source, int radio, string frequency, string said)
+            {
+                new ATCServer(Form, radio, frequency).SendRequest(source, said, "");
+            }
+
+            public void Dispose()
+            {
+                Form.Dispose();
+                Host.Stop();
+            }
+        }
+
+        /// <summary>Pumps the window's messages until the condition holds (replies arrive off the UI thread).</summary>
+        private static bool WaitFor(Func<bool> condition, int ms = 10000)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(ms);
+            while (!condition())
+            {
+                if (DateTime.Now > end) return false;
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            return true;
+        }
+
+        [Fact]
+        public void PilotCallIsShownAndPlayedOnItsRadio()
+        {
+            using (Rig rig = new Rig())
+            {
+                MainForm form = rig.Form;
+                form.TransmitLock = 1;
+                int played = Directory.Exists(TestEnv.File("speaker")) ? Directory.GetFiles(TestEnv.File("speaker")).Length : 0;
+                rig.Send(MainForm.SRC_TYPE.radio, 2, "119.900", "Seattle tower ready for takeoff");
+
+                Assert.True(WaitFor(() => form.TransmitLock == 0));
+                Assert.True(WaitFor(() => form.txtATC.Text.Contains("cleared for takeoff")));
+                Assert.StartsWith("KSEA Tower [119.900]: Skyhawk Three-Alpha-Bravo, KSEA Tower, wind 340 at 8, runway 34, cleared for takeoff.", form.txtATC.Text);
+                Assert.Equal(0, form.TransmitLock);
+                // Handed to the COM2 player, which plays it into the speaker folder.
+                Assert.Equal("119.900", form.m_soundManager.GetFrequency(2));
+                Assert.Equal("", form.m_soundManager.GetFrequency(1));
+                Assert.True(WaitFor(() => Directory.Exists(TestEnv.File("speaker")) && Directory.GetFiles(TestEnv.File("speaker")).Length > played));
+
+            }
+        }
+
+        [Fact]
+        public void AutomaticRequestTakesPingRateAndLogLevelAndPlaysChatterOnCom1()
+        {
+            using (Rig rig = new Rig())
+            {
+                MainForm form = rig.Form;
+                rig.Host.PingRate = "7,2";
+                rig.Host.ChatterEvery = 1;
+                form.m_dataManager.ATIS_Request = form.m_ATISManager.Request();
+                rig.Send(MainForm.SRC_TYPE.auto, 2, "119.900", "");
+
+                Assert.True(WaitFor(() => form.PingRate == 7));
+                Assert.Equal(2, form.m_dataManager.LogLevel);
+                Assert.True(WaitFor(() => form.m_soundManager.GetFrequency(1) == "118.000"));
+                // The stations' broadcasts came along (the ATIS refresh was asked for).
+                Assert.True(WaitFor(() => form.m_ATISManager.Search("118.000") != null));
+                // An automatic request shows no text of its own.
+                Assert.DoesNotContain("No Response", form.txtATC.Text);
+            }
+        }
+
+        [Fact]
+        public void ReplyErrorKeepsTheTransmitLock()
+        {
+            using (Rig rig = new Rig())
+            {
+                MainForm form = rig.Form;
+                form.m_dataManager.EMail = "";
+                form.TransmitLock = 1;
+                rig.Send(MainForm.SRC_TYPE.radio, 2, "119.900", "radio check");
+
+                Assert.True(WaitFor(() => form.txtATC.Text.Contains("No Response")));
+                Assert.Equal(1, form.TransmitLock);
+            }
+        }
+
+        [Fact]
+        public void ResetEmptiesTheHistory()
+        {
+            using (Rig rig = new Rig())
+            {
+                MainForm form = rig.Form;
+                form.TransmitLock = 1;
+                rig.Send(MainForm.SRC_TYPE.radio, 2, "119.900", "radio check");
+                Assert.True(WaitFor(() => form.TransmitLock == 0));
+                Assert.Equal(1, rig.Host.HistoryCount("pilot@example.com"));
+
+                Assert.True(new ATCServer(form, 0, "").ATC_Reset());
+                Assert.Equal(0, rig.Host.HistoryCount("pilot@example.com"));
+            }
+        }
+
+        private static ReplyManager Reply(string response)
+        {
+            TestEnv.Init();
+            return new ReplyManager(MainForm.SRC_TYPE.radio, JsonDocument.Parse("{\"response\": {" + response + "}}"), new DataStorage().MasterLog);
+        }
+
+        [Fact]
+        public void AtcResponseNeedsUrlAndHtmlAndNoChatterOrIntercomPrefix()
+        {
+            Assert.True(Reply("\"reply_url\": \"u\", \"reply_html\": \"h\", \"reply_text\": \"Tower, go ahead\"").IsATC_Response());
+            Assert.False(Reply("\"reply_url\": \"u\"").IsATC_Response());
+            Assert.False(Reply("\"reply_html\": \"h\", \"reply_text\": \"t\"").IsATC_Response());
+
+            ReplyManager chatter = Reply("\"reply_url\": \"u\", \"reply_html\": \"h\", \"reply_text\": \"chatter N456CD, climb\"");
+            Assert.True(chatter.IsChatter());
+            Assert.False(chatter.IsATC_Response());
+            ReplyManager intercom = Reply("\"reply_url\": \"u\", \"reply_html\": \"h\", \"reply_text\": \"intercom Copy that\"");
+            Assert.True(intercom.IsIntercom());
+            Assert.False(intercom.IsChatter());
+            Assert.False(intercom.IsATC_Response());
+        }
+
+        [Fact]
+        public void PingRateComesAloneOrWithALogLevel()
+        {
+            int level;
+            Assert.Equal(30, Reply("\"reply_pingrate\": \"30,2\"").GetPingRate(out level));
+            Assert.Equal(2, level);
+            Assert.Equal(45, Reply("\"reply_pingrate\": \"45\"").GetPingRate(out level));
+            Assert.Equal(0, level);
+            Assert.Equal(0, Reply("").GetPingRate(out level));
+        }
+
+        [Fact]
+        public void AtisDumpIsTakenOnlyAsAnObject()
+        {
+            ReplyManager dump = Reply("\"atis_dump\": {\"KSEA\": {\"atis_frequency\": [\"118.000\"]}, \"KBFI\": {}}");
+            Assert.Equal(new[] { "KBFI", "KSEA" }, dump.ATIS_JSON.Keys.OrderBy(k => k).ToArray());
+            Assert.Null(Reply("\"atis_dump\": [{\"KSEA\": {}}]").ATIS_JSON);
+        }
+    }
+}
