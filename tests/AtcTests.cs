@@ -81,24 +81,45 @@ namespace WelroVio.Tests
         }
 
         [Fact]
-        public void PilotCallIsShownAndPlayedOnItsRadio()
+        public void RadioPushToTalkIsAnsweredShownAndPlayedOnItsRadio()
         {
             using (Rig rig = new Rig())
             {
                 MainForm form = rig.Form;
-                form.TransmitLock = 1;
+                int ms = SpeechTests.SpeakIntoMicrophone("Seattle tower ready for takeoff");
                 int played = Directory.Exists(TestEnv.File("speaker")) ? Directory.GetFiles(TestEnv.File("speaker")).Length : 0;
-                rig.Send(MainForm.SRC_TYPE.radio, 2, "119.900", "Seattle tower ready for takeoff");
+                form.RadioPTT(true);
+                Thread.Sleep(ms + 300);
+                form.RadioPTT(false);
+                Assert.Equal(1, form.TransmitLock);
 
-                Assert.True(WaitFor(() => form.TransmitLock == 0));
-                Assert.True(WaitFor(() => form.txtATC.Text.Contains("cleared for takeoff")));
-                Assert.StartsWith("KSEA Tower [119.900]: Skyhawk Three-Alpha-Bravo, KSEA Tower, wind 340 at 8, runway 34, cleared for takeoff.", form.txtATC.Text);
+                Assert.True(WaitFor(() => form.txtATC.Text.Contains("KSEA Tower"), 20000));
+                Assert.StartsWith("KSEA Tower [119.900]: Skyhawk Three-Alpha-Bravo, KSEA Tower, ", form.txtATC.Text);
                 Assert.Equal(0, form.TransmitLock);
                 // Handed to the COM2 player, which plays it into the speaker folder.
                 Assert.Equal("119.900", form.m_soundManager.GetFrequency(2));
                 Assert.Equal("", form.m_soundManager.GetFrequency(1));
-                Assert.True(WaitFor(() => Directory.Exists(TestEnv.File("speaker")) && Directory.GetFiles(TestEnv.File("speaker")).Length > played));
+                Assert.True(WaitFor(() => Directory.GetFiles(TestEnv.File("speaker")).Length > played));
+                Assert.True(WaitFor(() => form.m_sPaneHtml[3] != null));
+                Assert.Contains("119.900", form.m_sPaneHtml[3]);
+                Assert.Contains("1200", form.m_sPaneHtml[2]);
+                Assert.Contains("KSEA Tower", form.m_sPaneHtml[1]);
+            }
+        }
 
+        [Fact]
+        public void IntercomPushToTalkSendsItsTextAndPlaysTheReplyOnTheIntercom()
+        {
+            using (Rig rig = new Rig())
+            {
+                MainForm form = rig.Form;
+                int ms = SpeechTests.SpeakIntoMicrophone("how long is the flight");
+                form.chkIntercom.Checked = true;
+                form.IntercomPTT(true);
+                Thread.Sleep(ms + 300);
+                form.IntercomPTT(false);
+                Assert.True(WaitFor(() => form.m_soundManager.GetFrequency(0) == "Intercom", 20000));
+                Assert.Equal("", form.m_dataManager.IntercomText);
             }
         }
 
@@ -110,8 +131,7 @@ namespace WelroVio.Tests
                 MainForm form = rig.Form;
                 rig.Host.PingRate = "7,2";
                 rig.Host.ChatterEvery = 1;
-                form.m_dataManager.ATIS_Request = form.m_ATISManager.Request();
-                rig.Send(MainForm.SRC_TYPE.auto, 2, "119.900", "");
+                MainFormTests.Ticks(form, form.PingRate * 10);
 
                 Assert.True(WaitFor(() => form.PingRate == 7));
                 Assert.Equal(2, form.m_dataManager.LogLevel);
@@ -149,7 +169,8 @@ namespace WelroVio.Tests
                 Assert.True(WaitFor(() => form.TransmitLock == 0));
                 Assert.Equal(1, rig.Host.HistoryCount("pilot@example.com"));
 
-                Assert.True(new ATCServer(form, 0, "").ATC_Reset());
+                form.btnReset_Click(null, EventArgs.Empty);
+                Assert.True(WaitFor(() => form.txtATC.Text.Contains("ATC history was reset")));
                 Assert.Equal(0, rig.Host.HistoryCount("pilot@example.com"));
             }
         }

@@ -14,7 +14,7 @@ namespace WelroVio.Tests
     public class SpeechTests
     {
         /// <summary>Speaks the text with espeak-ng into microphone.wav (16 kHz mono); returns its length in ms.</summary>
-        private static int SpeakIntoMicrophone(string text)
+        internal static int SpeakIntoMicrophone(string text)
         {
             string spoken = TestEnv.File("spoken.wav");
             ProcessStartInfo info = new ProcessStartInfo("espeak-ng", $"-v en-us -w \"{spoken}\" \"{text}\"");

@@ -47,6 +47,7 @@ namespace WelroVio
         private int m_iTxRadio = 0;
         private string m_sTxFrequency = "";
         private bool m_bUpdating = false;
+        internal string[] m_sPaneHtml = new string[4];                 // the HTML each pane was given (Mono's WebBrowser keeps none)
 
         //* *******************************
         public MainForm()
@@ -102,6 +103,7 @@ namespace WelroVio
                 BeginInvoke(new Action(() => ShowInBrowser(pane, html)));
                 return;
             }
+            m_sPaneHtml[pane] = html;
             if (pane == 1) webHistory.DocumentText = html;
             if (pane == 2) webStatus.DocumentText = html;
             if (pane == 3) webFrequency.DocumentText = html;
