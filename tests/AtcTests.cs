@@ -67,17 +67,13 @@ namespace WelroVio.Tests
             }
         }
 
-        /// <summary>Pumps the window's messages until the condition holds (replies arrive off the UI thread).</summary>
-        private static bool WaitFor(Func<bool> condition, int ms = 10000)
+        /// <summary>Holds a push-to-talk while the words play from microphone.wav.</summary>
+        private static void Talk(Action<bool> ptt, string words)
         {
-            DateTime end = DateTime.Now.AddMilliseconds(ms);
-            while (!condition())
-            {
-                if (DateTime.Now > end) return false;
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
-            return true;
+            int ms = SpeechTests.SpeakIntoMicrophone(words);
+            ptt(true);
+            Thread.Sleep(ms + 300);
+            ptt(false);
         }
 
         [Fact]
@@ -86,21 +82,18 @@ namespace WelroVio.Tests
             using (Rig rig = new Rig())
             {
                 MainForm form = rig.Form;
-                int ms = SpeechTests.SpeakIntoMicrophone("Seattle tower ready for takeoff");
                 int played = Directory.Exists(TestEnv.File("speaker")) ? Directory.GetFiles(TestEnv.File("speaker")).Length : 0;
-                form.RadioPTT(true);
-                Thread.Sleep(ms + 300);
-                form.RadioPTT(false);
+                Talk(form.RadioPTT, "Seattle tower ready for takeoff");
                 Assert.Equal(1, form.TransmitLock);
 
-                Assert.True(WaitFor(() => form.txtATC.Text.Contains("KSEA Tower"), 20000));
+                Assert.True(TestEnv.WaitFor(() => form.txtATC.Text.Contains("KSEA Tower"), 20));
                 Assert.StartsWith("KSEA Tower [119.900]: Skyhawk Three-Alpha-Bravo, KSEA Tower, ", form.txtATC.Text);
                 Assert.Equal(0, form.TransmitLock);
                 // Handed to the COM2 player, which plays it into the speaker folder.
                 Assert.Equal("119.900", form.m_soundManager.GetFrequency(2));
                 Assert.Equal("", form.m_soundManager.GetFrequency(1));
-                Assert.True(WaitFor(() => Directory.GetFiles(TestEnv.File("speaker")).Length > played));
-                Assert.True(WaitFor(() => form.m_sPaneHtml[3] != null));
+                Assert.True(TestEnv.WaitFor(() => Directory.GetFiles(TestEnv.File("speaker")).Length > played));
+                Assert.True(TestEnv.WaitFor(() => form.m_sPaneHtml[3] != null));
                 Assert.Contains("119.900", form.m_sPaneHtml[3]);
                 Assert.Contains("1200", form.m_sPaneHtml[2]);
                 Assert.Contains("KSEA Tower", form.m_sPaneHtml[1]);
@@ -113,12 +106,9 @@ namespace WelroVio.Tests
             using (Rig rig = new Rig())
             {
                 MainForm form = rig.Form;
-                int ms = SpeechTests.SpeakIntoMicrophone("how long is the flight");
                 form.chkIntercom.Checked = true;
-                form.IntercomPTT(true);
-                Thread.Sleep(ms + 300);
-                form.IntercomPTT(false);
-                Assert.True(WaitFor(() => form.m_soundManager.GetFrequency(0) == "Intercom", 20000));
+                Talk(form.IntercomPTT, "how long is the flight");
+                Assert.True(TestEnv.WaitFor(() => form.m_soundManager.GetFrequency(0) == "Intercom", 20));
                 Assert.Equal("", form.m_dataManager.IntercomText);
             }
         }
@@ -133,11 +123,11 @@ namespace WelroVio.Tests
                 rig.Host.ChatterEvery = 1;
                 MainFormTests.Ticks(form, form.PingRate * 10);
 
-                Assert.True(WaitFor(() => form.PingRate == 7));
+                Assert.True(TestEnv.WaitFor(() => form.PingRate == 7));
                 Assert.Equal(2, form.m_dataManager.LogLevel);
-                Assert.True(WaitFor(() => form.m_soundManager.GetFrequency(1) == "118.000"));
+                Assert.True(TestEnv.WaitFor(() => form.m_soundManager.GetFrequency(1) == "118.000"));
                 // The stations' broadcasts came along (the ATIS refresh was asked for).
-                Assert.True(WaitFor(() => form.m_ATISManager.Search("118.000") != null));
+                Assert.True(TestEnv.WaitFor(() => form.m_ATISManager.Search("118.000") != null));
                 // An automatic request shows no text of its own.
                 Assert.DoesNotContain("No Response", form.txtATC.Text);
             }
@@ -153,7 +143,7 @@ namespace WelroVio.Tests
                 form.TransmitLock = 1;
                 rig.Send(MainForm.SRC_TYPE.radio, 2, "119.900", "radio check");
 
-                Assert.True(WaitFor(() => form.txtATC.Text.Contains("No Response")));
+                Assert.True(TestEnv.WaitFor(() => form.txtATC.Text.Contains("No Response")));
                 Assert.Equal(1, form.TransmitLock);
             }
         }
@@ -166,11 +156,11 @@ namespace WelroVio.Tests
                 MainForm form = rig.Form;
                 form.TransmitLock = 1;
                 rig.Send(MainForm.SRC_TYPE.radio, 2, "119.900", "radio check");
-                Assert.True(WaitFor(() => form.TransmitLock == 0));
+                Assert.True(TestEnv.WaitFor(() => form.TransmitLock == 0));
                 Assert.Equal(1, rig.Host.HistoryCount("pilot@example.com"));
 
                 form.btnReset_Click(null, EventArgs.Empty);
-                Assert.True(WaitFor(() => form.txtATC.Text.Contains("ATC history was reset")));
+                Assert.True(TestEnv.WaitFor(() => form.txtATC.Text.Contains("ATC history was reset")));
                 Assert.Equal(0, rig.Host.HistoryCount("pilot@example.com"));
             }
         }

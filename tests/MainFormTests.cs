@@ -37,17 +37,6 @@ namespace WelroVio.Tests
             for (int i = 0; i < count; i++) form.timerMain_Tick(null, EventArgs.Empty);
         }
 
-        /// <summary>Runs the window's messages until done() holds or the time is out.</summary>
-        internal static bool WaitFor(Func<bool> done, int seconds)
-        {
-            for (int i = 0; i < seconds * 20 && !done(); i++)
-            {
-                Application.DoEvents();
-                Thread.Sleep(50);
-            }
-            return done();
-        }
-
         [Fact]
         public void StartsWithoutSimulatorAndLinksOnARetry()
         {
@@ -104,7 +93,7 @@ namespace WelroVio.Tests
 
                 Fly("COM ACTIVE FREQUENCY:1=119.900;COM ACTIVE FREQUENCY:2=121.300");
                 Ticks(form, 10);
-                Assert.True(WaitFor(() => !form.m_soundManager.IsATISPlaying(out _), 3));
+                Assert.True(TestEnv.WaitFor(() => !form.m_soundManager.IsATISPlaying(out _), 3));
             }
         }
 
@@ -116,11 +105,11 @@ namespace WelroVio.Tests
                 string tone = TestEnv.File("tone.wav");
                 WaveFileWriter.CreateWaveFile16(tone, new SignalGenerator(8000, 1).Take(TimeSpan.FromSeconds(5)));
                 form.m_soundManager.PlayAudio_URL(1, "119.900", tone, "text");
-                Assert.True(WaitFor(() => form.m_soundManager.GetFrequency(1) == "119.900", 2));
+                Assert.True(TestEnv.WaitFor(() => form.m_soundManager.GetFrequency(1) == "119.900", 2));
 
                 Fly("COM ACTIVE FREQUENCY:1=119.900;COM RECEIVE:1=0");
                 Ticks(form, 10);
-                Assert.True(WaitFor(() => form.m_soundManager.GetFrequency(1) == "", 2));
+                Assert.True(TestEnv.WaitFor(() => form.m_soundManager.GetFrequency(1) == "", 2));
             }
         }
 
@@ -164,7 +153,7 @@ namespace WelroVio.Tests
 
                 form.TransmitLock = 1;
                 form.RadioPTT(true);
-                Assert.True(WaitFor(() => Directory.GetFiles(speaker).Length == before + 1, 2));
+                Assert.True(TestEnv.WaitFor(() => Directory.GetFiles(speaker).Length == before + 1, 2));
                 Thread.Sleep(600);
                 Assert.Equal(before + 1, Directory.GetFiles(speaker).Length);
                 form.RadioPTT(false);

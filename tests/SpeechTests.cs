@@ -35,12 +35,6 @@ namespace WelroVio.Tests
             speech.StopRecording();
         }
 
-        private static bool WaitFor(Func<bool> done, int seconds)
-        {
-            for (int i = 0; i < seconds * 10 && !done(); i++) Thread.Sleep(100);
-            return done();
-        }
-
         [Fact]
         public void CloudRecogniserHearsTheWordsSpokenDuringPushToTalk()
         {
@@ -50,7 +44,7 @@ namespace WelroVio.Tests
             Assert.Equal("", speech.ErrorMessage);
 
             Transmit(speech, "121.500", ms + 300);
-            Assert.True(WaitFor(() => speech.HaveResult, 8));
+            Assert.True(TestEnv.WaitFor(() => speech.HaveResult, 8));
             Assert.NotEqual("", speech.SpeechBuffer.Trim());
         }
 
@@ -65,7 +59,7 @@ namespace WelroVio.Tests
             Assert.Equal("", speech.ErrorMessage);
 
             Transmit(speech, "121.500", ms + 300);
-            Assert.True(WaitFor(() => speech.HaveResult, 8));
+            Assert.True(TestEnv.WaitFor(() => speech.HaveResult, 8));
             Assert.NotEqual("", speech.SpeechBuffer.Trim());
         }
 
@@ -93,7 +87,7 @@ namespace WelroVio.Tests
             // With no audio the recogniser cancels with an error: the session still ends, empty,
             // and the recogniser is built anew from the current settings.
             Transmit(speech, "121.500", 200);
-            Assert.True(WaitFor(() => speech.HaveResult, 8));
+            Assert.True(TestEnv.WaitFor(() => speech.HaveResult, 8));
             Assert.Equal("", speech.SpeechBuffer);
             Assert.Equal("en-GB", speech.LanguageID);
             Assert.Equal("", speech.ErrorMessage);
@@ -118,7 +112,7 @@ namespace WelroVio.Tests
             sound.PlayATIS_ByReport(1, report);
 
             // Speech and static each play into a speaker file of their own.
-            Assert.True(WaitFor(() => played().Length >= 2, 5));
+            Assert.True(TestEnv.WaitFor(() => played().Length >= 2, 5));
             Assert.True(sound.IsATISPlaying(out int iCom));
             Assert.Equal(1, iCom);
 

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -33,6 +35,17 @@ namespace WelroVio.Tests
         public static string File(string name)
         {
             return Path.Combine(Root, name);
+        }
+
+        /// <summary>Runs the window messages until done() holds or the seconds are out (replies arrive off the UI thread).</summary>
+        public static bool WaitFor(Func<bool> done, int seconds = 10)
+        {
+            for (int i = 0; i < seconds * 20 && !done(); i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(50);
+            }
+            return done();
         }
 
         private static void CopyFolder(string from, string to)
