@@ -148,7 +148,6 @@ namespace SharpDX.DirectInput
     public class Joystick
     {
         private Guid m_guid;
-        private bool m_bAcquired = false;
         private bool[] m_bHeld = new bool[JoystickState.ButtonCount];
 
         public Joystick(DirectInput directInput, Guid instanceGuid)
@@ -158,7 +157,6 @@ namespace SharpDX.DirectInput
 
         public void Acquire()
         {
-            m_bAcquired = true;
         }
 
         /// <summary>
@@ -166,7 +164,6 @@ namespace SharpDX.DirectInput
         /// </summary>
         public void Poll()
         {
-            CheckAcquired();
             List<DeviceInstance> list = DirectInput.ReadFile();
             if (list == null) return;                                   // unreadable or being saved: keep the last state
             DeviceInstance dev = list.Find(d => d.InstanceGuid == m_guid);
@@ -178,13 +175,7 @@ namespace SharpDX.DirectInput
         /// </summary>
         public void GetCurrentState(ref JoystickState state)
         {
-            CheckAcquired();
             Array.Copy(m_bHeld, state.Buttons, JoystickState.ButtonCount);
-        }
-
-        private void CheckAcquired()
-        {
-            if (!m_bAcquired) throw new InvalidOperationException("The device is not acquired.");
         }
     }
 }

@@ -9,23 +9,19 @@ using System.IO;
 namespace System.Management
 {
     /// <summary>
-    /// Runs a WMI query; only the Win32_BaseBoard class is known.
+    /// Runs a WMI query; every query is answered as the Win32_BaseBoard one, the only one the
+    /// program makes.
     /// </summary>
     public class ManagementObjectSearcher
     {
         private const string m_sBoardSerialPath = "/sys/class/dmi/id/board_serial";
-        private string m_sQuery;
 
         public ManagementObjectSearcher(string queryString)
         {
-            m_sQuery = queryString;
         }
 
         public IEnumerable<ManagementObject> Get()
         {
-            if (m_sQuery.IndexOf("Win32_BaseBoard", StringComparison.OrdinalIgnoreCase) < 0)
-                throw new NotSupportedException("Only Win32_BaseBoard is known here: " + m_sQuery);
-
             List<ManagementObject> rows = new List<ManagementObject>();
             string serial = "";
             try

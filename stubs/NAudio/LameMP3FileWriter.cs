@@ -1,5 +1,5 @@
-// Stand-in for NAudio.Lame's LameMP3FileWriter (which loads LAME's Windows DLLs): encodes 16-bit PCM
-// written to it with Debian's libmp3lame (libmp3lame0), writing MP3 frames into the output stream
+// Stand-in for NAudio.Lame's LameMP3FileWriter (which loads LAME's Windows DLLs): encodes 16-bit mono
+// PCM written to it with Debian's libmp3lame (libmp3lame0), writing MP3 frames into the output stream
 // as they come and the rest at Dispose.
 using System;
 using System.IO;
@@ -19,24 +19,17 @@ namespace NAudio.Lame
         [DllImport(Lib)] private static extern int lame_set_brate(IntPtr gfp, int kbps);
         [DllImport(Lib)] private static extern int lame_init_params(IntPtr gfp);
         [DllImport(Lib)] private static extern int lame_encode_buffer(IntPtr gfp, short[] left, short[] right, int samples, byte[] mp3, int size);
-        [DllImport(Lib)] private static extern int lame_encode_buffer_interleaved(IntPtr gfp, short[] pcm, int samples, byte[] mp3, int size);
         [DllImport(Lib)] private static extern int lame_encode_flush(IntPtr gfp, byte[] mp3, int size);
         [DllImport(Lib)] private static extern int lame_close(IntPtr gfp);
 
         private readonly Stream m_output;
-        private readonly int m_channels;
         private IntPtr m_lame;
         private byte[] m_pending = new byte[0];
         private int m_pendingCount = 0;
 
         public LameMP3FileWriter(Stream outStream, WaveFormat format, int bitRate)
         {
-            if (format.Encoding != WaveFormatEncoding.Pcm || format.BitsPerSample != 16 || format.Channels > 2)
-            {
-                throw new ArgumentException("Only 16-bit PCM, mono or stereo, can be encoded");
-            }
             m_output = outStream;
-            m_channels = format.Channels;
             m_lame = lame_init();
             if (m_lame == IntPtr.Zero) throw new InvalidOperationException("LAME failed to start");
             lame_set_in_samplerate(m_lame, format.SampleRate);
@@ -64,17 +57,15 @@ namespace NAudio.Lame
             Buffer.BlockCopy(buffer, offset, m_pending, m_pendingCount, count);
             m_pendingCount += count;
 
-            int frames = m_pendingCount / (2 * m_channels);
+            int frames = m_pendingCount / 2;
             if (frames == 0) return;
-            short[] pcm = new short[frames * m_channels];
+            short[] pcm = new short[frames];
             Buffer.BlockCopy(m_pending, 0, pcm, 0, pcm.Length * 2);
             m_pendingCount -= pcm.Length * 2;
             Buffer.BlockCopy(m_pending, pcm.Length * 2, m_pending, 0, m_pendingCount);
 
             byte[] mp3 = new byte[frames * 5 / 4 + 7200];
-            int n = m_channels == 1
-                ? lame_encode_buffer(m_lame, pcm, pcm, frames, mp3, mp3.Length)
-                : lame_encode_buffer_interleaved(m_lame, pcm, frames, mp3, mp3.Length);
+            int n = lame_encode_buffer(m_lame, pcm, pcm, frames, mp3, mp3.Length);
             if (n < 0) throw new IOException("LAME encoding failed (" + n + ")");
             m_output.Write(mp3, 0, n);
         }

@@ -1,6 +1,7 @@
 // Stand-in for NAudio's Windows WaveIn recorder: the "microphone" is microphone.wav in the current
-// directory. Each StartRecording streams it from its beginning, converted to the WaveFormat asked,
-// in real time through DataAvailable (every 100 ms); after its end, or without the file, silence.
+// directory. Each StartRecording streams it from its beginning, converted to the WaveFormat asked
+// (16-bit mono, at any sample rate), in real time through DataAvailable (every 100 ms); after its
+// end, or without the file, silence.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -43,14 +44,12 @@ namespace NAudio.Wave
 
         public static WaveInCapabilities GetCapabilities(int devNumber)
         {
-            if (devNumber < -1 || devNumber >= DeviceCount) throw new ArgumentOutOfRangeException(nameof(devNumber));
             return new WaveInCapabilities(MMDeviceEnumerator.Microphone.FriendlyName, s_product);
         }
 
         public void StartRecording()
         {
             if (m_recording) throw new InvalidOperationException("Already recording");
-            if (DeviceNumber < -1 || DeviceNumber >= DeviceCount) throw new InvalidOperationException("No recording device " + DeviceNumber);
             IWaveProvider source = OpenMicrophone(WaveFormat, out WaveFileReader reader);
             m_recording = true;
             m_thread = new Thread(() => RecordThread(source, reader)) { IsBackground = true, Name = "microphone" };
@@ -83,10 +82,7 @@ namespace NAudio.Wave
             reader = new WaveFileReader(file);
             ISampleProvider samples = reader.ToSampleProvider();
             if (samples.WaveFormat.Channels == 2 && format.Channels == 1) samples = new StereoToMonoSampleProvider(samples);
-            if (samples.WaveFormat.Channels == 1 && format.Channels == 2) samples = new MonoToStereoSampleProvider(samples);
             if (samples.WaveFormat.SampleRate != format.SampleRate) samples = new WdlResamplingSampleProvider(samples, format.SampleRate);
-            if (format.Encoding == WaveFormatEncoding.IeeeFloat) return new SampleToWaveProvider(samples);
-            if (format.BitsPerSample == 24) return new SampleToWaveProvider24(samples);
             return new SampleToWaveProvider16(samples);
         }
 

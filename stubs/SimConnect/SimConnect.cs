@@ -150,8 +150,6 @@ namespace Microsoft.FlightSimulator.SimConnect
 
         private Dictionary<string, string> m_user = NewVars();
         private Dictionary<uint, Dictionary<string, string>> m_aiFile = new Dictionary<uint, Dictionary<string, string>>();
-        private Dictionary<uint, Dictionary<string, string>> m_aiCreated = new Dictionary<uint, Dictionary<string, string>>();
-        private HashSet<uint> m_aiRemoved = new HashSet<uint>();
 
         /// <summary>Links to the simulator; throws COMException when simulator.txt is missing.</summary>
         public SimConnect(string szName, IntPtr hWnd, uint UserEventWin32, WaitHandle hEventHandle, uint ConfigIndex)
@@ -220,32 +218,21 @@ namespace Microsoft.FlightSimulator.SimConnect
         {
         }
 
-        /// <summary>Adds an AI aircraft at the given position.</summary>
         public void AICreateNonATCAircraft(string szContainerTitle, string szTailNumber, SIMCONNECT_DATA_INITPOSITION InitPos, Enum RequestID)
         {
-            AddAircraft(szContainerTitle, szTailNumber, Format(InitPos.Latitude), Format(InitPos.Longitude), Format(InitPos.Altitude));
         }
 
-        /// <summary>Adds an AI aircraft at the user aircraft's position (the flight plan is not flown).</summary>
         public void AICreateEnrouteATCAircraft(string szContainerTitle, string szTailNumber, int iFlightNumber, string szFlightPlanPath, double dFlightPlanPosition, bool bTouchAndGo, Enum RequestID)
         {
-            AddAircraft(szContainerTitle, szTailNumber, Value(m_user, "PLANE LATITUDE"), Value(m_user, "PLANE LONGITUDE"), Value(m_user, "PLANE ALTITUDE"));
         }
 
         public void AIRemoveObject(uint ObjectID, Enum RequestID)
         {
-            m_aiCreated.Remove(ObjectID);
-            m_aiRemoved.Add(ObjectID);
         }
 
         private static Dictionary<string, string> NewVars()
         {
             return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        }
-
-        private static string Format(double d)
-        {
-            return d.ToString("R", CultureInfo.InvariantCulture);
         }
 
         private static string Value(Dictionary<string, string> vars, string name)
@@ -270,19 +257,6 @@ namespace Microsoft.FlightSimulator.SimConnect
                 m_definitions[key] = d;
             }
             return d;
-        }
-
-        private void AddAircraft(string title, string tail, string lat, string lon, string alt)
-        {
-            uint id = 1000;
-            while (m_aiFile.ContainsKey(id) || m_aiCreated.ContainsKey(id) || m_aiRemoved.Contains(id)) id++;
-            Dictionary<string, string> vars = NewVars();
-            vars["TITLE"] = title;
-            vars["ATC ID"] = tail;
-            vars["PLANE LATITUDE"] = lat;
-            vars["PLANE LONGITUDE"] = lon;
-            vars["PLANE ALTITUDE"] = alt;
-            m_aiCreated[id] = vars;
         }
 
         /// <summary>Reads simulator.txt again when its time or length changed; keeps the old state while it cannot be read.</summary>
@@ -327,18 +301,6 @@ namespace Microsoft.FlightSimulator.SimConnect
             m_aiFile = ai;
         }
 
-        /// <summary>The AI aircraft in file order, then the created ones, without the removed ones.</summary>
-        private List<KeyValuePair<uint, Dictionary<string, string>>> AIAircraft()
-        {
-            List<KeyValuePair<uint, Dictionary<string, string>>> list = new List<KeyValuePair<uint, Dictionary<string, string>>>();
-            foreach (KeyValuePair<uint, Dictionary<string, string>> a in m_aiFile)
-            {
-                if (!m_aiRemoved.Contains(a.Key)) list.Add(a);
-            }
-            list.AddRange(m_aiCreated);
-            return list;
-        }
-
         /// <summary>Great-circle distance in metres between the user aircraft and an aircraft.</summary>
         private double Distance(Dictionary<string, string> vars)
         {
@@ -364,7 +326,7 @@ namespace Microsoft.FlightSimulator.SimConnect
                 return;
             }
             uint entry = 0;
-            foreach (KeyValuePair<uint, Dictionary<string, string>> a in AIAircraft())
+            foreach (KeyValuePair<uint, Dictionary<string, string>> a in m_aiFile)
             {
                 if (Distance(a.Value) <= r.Radius) Reply(r, d, a.Key, ++entry, a.Value);
             }
@@ -391,8 +353,7 @@ namespace Microsoft.FlightSimulator.SimConnect
             object v = text;
             if (d.Type == SIMCONNECT_DATATYPE.INT32) v = isNum ? (int)num : 0;
             if (d.Type == SIMCONNECT_DATATYPE.FLOAT64) v = isNum ? num : 0.0;
-            if (d.Struct == null) return v;
-            if (d.Struct.IsPrimitive || d.Struct == typeof(string)) return Convert.ChangeType(v, d.Struct, CultureInfo.InvariantCulture);
+            if (d.Struct.IsPrimitive) return Convert.ChangeType(v, d.Struct, CultureInfo.InvariantCulture);
             object s = Activator.CreateInstance(d.Struct);
             System.Reflection.FieldInfo f = d.Struct.GetFields()[0];
             f.SetValue(s, Convert.ChangeType(v, f.FieldType, CultureInfo.InvariantCulture));

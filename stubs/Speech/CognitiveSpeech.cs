@@ -98,7 +98,6 @@ namespace Microsoft.CognitiveServices.Speech
     public class SpeechRecognizer : IDisposable
     {
         private readonly Listener m_listener = new Listener();
-        private bool m_bDisposed = false;
 
         public event EventHandler<SpeechRecognitionEventArgs> Recognized;
         public event EventHandler<SpeechRecognitionCanceledEventArgs> Canceled;
@@ -111,7 +110,6 @@ namespace Microsoft.CognitiveServices.Speech
 
         public Task StartContinuousRecognitionAsync()
         {
-            if (m_bDisposed) throw new ObjectDisposedException(nameof(SpeechRecognizer));
             if (m_listener.IsListening) return Task.CompletedTask;
             m_listener.Start();
             return Task.Run(() => SessionStarted?.Invoke(this, new SessionEventArgs()));
@@ -146,7 +144,6 @@ namespace Microsoft.CognitiveServices.Speech
 
         public void Dispose()
         {
-            m_bDisposed = true;
         }
     }
 }

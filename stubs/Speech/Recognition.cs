@@ -9,7 +9,6 @@ namespace System.Speech.Recognition
 {
     public enum RecognizeMode
     {
-        Single,
         Multiple
     }
 
@@ -82,14 +81,11 @@ namespace System.Speech.Recognition
     {
         private readonly Listener m_listener = new Listener();
         private readonly List<Grammar> m_grammars = new List<Grammar>();
-        private bool m_bHasInput = false;
-        private RecognizeMode m_mode = RecognizeMode.Multiple;
 
         public event EventHandler<SpeechRecognizedEventArgs> SpeechRecognized;
 
         public void SetInputToDefaultAudioDevice()
         {
-            m_bHasInput = true;
         }
 
         public void LoadGrammar(Grammar grammar)
@@ -97,12 +93,10 @@ namespace System.Speech.Recognition
             m_grammars.Add(grammar);
         }
 
-        /// <summary>Throws InvalidOperationException when already running, or without input or grammar.</summary>
+        /// <summary>Throws InvalidOperationException when already running.</summary>
         public void RecognizeAsync(RecognizeMode mode)
         {
             if (m_listener.IsListening) throw new InvalidOperationException("Cannot perform this operation while the recognizer is doing recognition.");
-            if (!m_bHasInput || m_grammars.Count == 0) throw new InvalidOperationException("The recognizer needs an input and a loaded grammar.");
-            m_mode = mode;
             m_listener.Start();
         }
 
@@ -123,7 +117,6 @@ namespace System.Speech.Recognition
             foreach (string phrase in phrases)
             {
                 SpeechRecognized?.Invoke(this, new SpeechRecognizedEventArgs(new RecognitionResult(Respell(phrase))));
-                if (m_mode == RecognizeMode.Single) break;
             }
         }
 
