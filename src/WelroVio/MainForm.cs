@@ -191,13 +191,13 @@ namespace WelroVio
         {
             if (bTransmit)
             {
-                if (m_bTransmitting) return;
                 if (TransmitLock == 1)
                 {
                     // The last transmission still waits for its reply.
                     m_soundManager.PlayBuzzer();
                     return;
                 }
+                if (m_bTransmitting) return;
                 COM_Manager com = new COM_Manager(simConnection, m_soundManager, m_dataManager);
                 m_iTxRadio = com.GetActiveRadio();
                 m_sTxFrequency = com.GetActiveFrequency(m_iTxRadio);
@@ -207,7 +207,7 @@ namespace WelroVio
                 if (m_dataManager.GroundLoop) m_soundManager.StartPlay_GroundLoop();
                 m_speechManager.StartRecording(m_iTxRadio, m_sTxFrequency);
             }
-            else if (m_bTransmitting && m_iTxRadio != 0)
+            else if (m_speechManager.IsRecording && m_iTxRadio != 0)   // a refused or ignored press records nothing
             {
                 m_speechManager.StopRecording();
                 m_soundManager.Transmitter_Lock(false, m_iTxRadio);
@@ -232,7 +232,7 @@ namespace WelroVio
                 m_soundManager.Play_IntercomStatic(true);
                 m_speechManager.StartRecording(m_iTxRadio, m_sTxFrequency);
             }
-            else if (m_bTransmitting && m_iTxRadio == 0)
+            else if (m_speechManager.IsRecording && m_iTxRadio == 0)
             {
                 m_speechManager.StopRecording();
                 m_soundManager.Transmitter_Lock(false, m_iTxRadio);
