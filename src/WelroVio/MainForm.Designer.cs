@@ -191,6 +191,6 @@ namespace WelroVio
         internal System.Windows.Forms.WebBrowser webHistory;
         internal System.Windows.Forms.WebBrowser webStatus;
         internal System.Windows.Forms.WebBrowser webFrequency;
-        private System.Windows.Forms.Timer timerMain;
+        internal System.Windows.Forms.Timer timerMain;
     }
 }

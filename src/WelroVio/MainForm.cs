@@ -158,12 +158,17 @@ namespace WelroVio
             com.CheckRadios(m_soundManager.GetFrequency(1), 1);
             com.CheckRadios(m_soundManager.GetFrequency(2), 2);
 
+            // A pass that stops a broadcast starts none, so the old one has ended before the next
+            // starts; while the transmitter is keyed none can start.
             if (com.Check_ATIS_Stop(m_ATISManager)) m_soundManager.StopATIS_TTS();
-            ATIS_Broadcast atis = com.Check_ATIS_Start(m_ATISManager, out int iCom);
-            if (atis != null)
+            else if (!m_speechManager.IsRecording)
             {
-                m_soundManager.PlayATIS_ByReport(iCom, atis);
-                ShowAudioText(string.Format("{0} [{1}]: ", atis.Name, atis.SelFrequency), atis.MainText, 2);
+                ATIS_Broadcast atis = com.Check_ATIS_Start(m_ATISManager, out int iCom);
+                if (atis != null)
+                {
+                    m_soundManager.PlayATIS_ByReport(iCom, atis);
+                    ShowAudioText(string.Format("{0} [{1}]: ", atis.Name, atis.SelFrequency), atis.MainText, 2);
+                }
             }
 
             // The aircraft's intercom switch rules until the user or a controller touches it.
