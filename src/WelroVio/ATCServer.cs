@@ -91,8 +91,9 @@ namespace WelroVio
 
             // Set the full API endpoint URL
             m_apiUrl = m_dataManager.ATC_ServerURL + "/api/api.html";
-            // Create the JSON payload
-            var jsonPayload = m_SimManager.GetJason("TRANSMIT", sSrcSpeech, speechBuffer, sAudio64);
+            // Create the JSON payload; the main window's poll of the simulator waits meanwhile
+            string jsonPayload;
+            lock (m_SimManager) jsonPayload = m_SimManager.GetJason("TRANSMIT", sSrcSpeech, speechBuffer, sAudio64);
 
             //  Transmit packet is less than 15 characters
             if (jsonPayload.Length < 15)

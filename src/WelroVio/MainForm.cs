@@ -36,10 +36,7 @@ namespace WelroVio
         private USBDeviceManager m_usbManager = null;
         private LogManager Logger = null;
 
-        // The simulator link is polled by the timer and read by the requests; a request holds this
-        // lock while it builds and posts, and the timer skips its poll meanwhile.
-        private object m_simLock = new object();
-        private bool m_bSending = false;
+        internal bool m_bSending = false;                               // a request is built and posted
 
         private int m_iTicks = 0;
         private int m_iPingTicks = 0;
@@ -120,10 +117,11 @@ namespace WelroVio
         //* *******************************
         internal void timerMain_Tick(object sender, EventArgs e)
         {
-            if (Monitor.TryEnter(m_simLock))
+            // A request holds the link only while ATCServer builds its payload (GetJason).
+            if (Monitor.TryEnter(simConnection))
             {
                 try { simConnection.RequestSimulatorData(); }
-                finally { Monitor.Exit(m_simLock); }
+                finally { Monitor.Exit(simConnection); }
             }
 
             if (++m_iTicks >= 10)
@@ -181,10 +179,7 @@ namespace WelroVio
             m_bSending = true;
             Thread t = new Thread(() =>
             {
-                lock (m_simLock)
-                {
-                    new ATCServer(this, iRadio, sFrequency).SendRequest(eSource, sText, sAudio);
-                }
+                new ATCServer(this, iRadio, sFrequency).SendRequest(eSource, sText, sAudio);
                 m_bSending = false;
             });
             t.IsBackground = true;
