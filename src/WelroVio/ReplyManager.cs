@@ -20,7 +20,7 @@ namespace WelroVio
         private string m_sSource = "";
         private string m_sRspDBG = "";
         private string m_sRspDist = "";
-        private string m_sRspErr = null;
+        private string m_sRspErr = "";
         private string m_sPingRate = "";
         private Dictionary<String,JsonElement> m_subElements = null;
         private int     m_iRspCOM = 0;
@@ -47,7 +47,7 @@ namespace WelroVio
             m_sPingRate = "";
             m_subElements = null;
 
-            // Each field keeps its default of "" or 0 (null for the error) when its key is absent. A JSON null makes
+            // Each field keeps its default of "" or 0 when its key is absent. A JSON null makes
             // GetString return null, so text fields can be null, which is why HasValue and the
             // prefix checks test for null.
             if (document.RootElement.TryGetProperty("response", out JsonElement response)) 

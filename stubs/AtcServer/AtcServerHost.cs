@@ -24,8 +24,8 @@ namespace AtcServer
     {
         /// <summary>The reply_pingrate of every reply: "rate" or "rate,loglevel".</summary>
         public string PingRate = "10";
-        /// <summary>Every how many automatic requests with traffic and chatter on a chatter reply comes.</summary>
-        public int ChatterEvery = 3;
+        /// <summary>Every how many automatic requests with traffic and chatter on a chatter reply comes (the first one too).</summary>
+        private const int ChatterEvery = 3;
 
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         private static readonly string[] m_phonetic = { "Alpha", "Bravo", "Charlie", "Delta", "Echo", "Foxtrot", "Golf", "Hotel", "India",
@@ -177,6 +177,7 @@ namespace AtcServer
             }
 
             double lat = Num(V("PLANE LATITUDE")), lon = Num(V("PLANE LONGITUDE"));
+            rsp["reply_error"] = JValue.CreateNull();
             rsp["reply_pingrate"] = PingRate;
             rsp["reply_status_html"] = Table("Status", "Callsign", V("_CALL_SIGN"), "Position", string.Format(Inv, "{0:F4}, {1:F4}", lat, lon),
                 "Altitude", V("INDICATED ALTITUDE") + " ft", "Squawk", V("TRANSPONDER CODE:1"));
@@ -218,11 +219,11 @@ namespace AtcServer
             else if (traffic.Count > 0 && Num(V("_CHATTER_TYPE")) > 0)
             {
                 // Now and then one traffic aircraft is heard on COM1.
-                int n = Interlocked.Increment(ref m_iChatterCount);
-                if (n % Math.Max(1, ChatterEvery) == 0)
+                int n = Interlocked.Increment(ref m_iChatterCount) - 1;
+                if (n % ChatterEvery == 0)
                 {
                     string sTalk = string.Format("{0}, {1}, radar contact, climb and maintain five thousand.",
-                        traffic[(n / Math.Max(1, ChatterEvery)) % traffic.Count], Station(V("COM ACTIVE FREQ IDENT:1"), V("COM ACTIVE FREQ TYPE:1"), lat, lon));
+                        traffic[(n / ChatterEvery) % traffic.Count], Station(V("COM ACTIVE FREQ IDENT:1"), V("COM ACTIVE FREQ TYPE:1"), lat, lon));
                     rsp["reply_com"] = 1;
                     rsp["reply_text"] = "chatter " + sTalk;
                     rsp["reply_url"] = Speak(sTalk, sBase, "en-us+m3");
