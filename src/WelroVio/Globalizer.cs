@@ -25,7 +25,7 @@ namespace WelroVio
                 // Parse Double, with International Formatting
                 if (float.TryParse(input, NumberStyles.Float, CultureInfo.InvariantCulture, out float result))
                 {
-                    strFormat = string.Format("{0:F3}", result);
+                    strFormat = string.Format(CultureInfo.InvariantCulture, "{0:F3}", result);
                     output = result;
                     return output;
                 }

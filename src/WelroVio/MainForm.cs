@@ -52,6 +52,7 @@ namespace WelroVio
             InitializeComponent();
 
             m_dataManager = new DataStorage();
+            m_dataManager.GetCurrentCulture();
             Logger = m_dataManager.MasterLog;
             PingRate = m_dataManager.DataRequestInterval;
 
