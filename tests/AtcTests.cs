@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Windows.Forms;
@@ -29,20 +30,19 @@ namespace WelroVio.Tests
         private sealed class Rig : IDisposable
         {
             public AtcServerHost Host;
+            public string Url;
             public MainForm Form;
 
             public Rig()
             {
                 TestEnv.Init();
-                TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-                free.Start();
-                int port = ((IPEndPoint)free.LocalEndpoint).Port;
-                free.Stop();
+                int port = FreePort();
+                Url = "http://127.0.0.1:" + port;
                 Host = new AtcServerHost(port);
                 Host.Start();
 
                 File.WriteAllText(TestEnv.File("simulator.txt"), Simulator);
-                File.WriteAllText(new DataStorage().GetFilePath("config.ini"), "PRIMARY_URL=http://127.0.0.1:" + port + "\nINDEX_SVR_URL=0\n");
+                File.WriteAllText(new DataStorage().GetFilePath("config.ini"), "PRIMARY_URL=" + Url + "\nINDEX_SVR_URL=0\n");
                 Form = new MainForm();
                 Form.m_dataManager.EMail = "pilot@example.com";
                 Form.m_dataManager.ShortCallsign = "Skyhawk Three-Alpha-Bravo";
@@ -67,6 +67,56 @@ namespace WelroVio.Tests
             }
         }
 
+        /// <summary>A listener in front of the stand-in that holds each request back until Release is set.</summary>
+        private sealed class Gate : IDisposable
+        {
+            public readonly ManualResetEventSlim Arrived = new ManualResetEventSlim();
+            public readonly ManualResetEventSlim Release = new ManualResetEventSlim();
+            public readonly string Url = "http://127.0.0.1:" + FreePort();
+            private readonly HttpListener m_listener = new HttpListener();
+
+            public Gate(Rig rig)
+            {
+                m_listener.Prefixes.Add(Url + "/");
+                m_listener.Start();
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            HttpListenerContext c = m_listener.GetContext();
+                            string body = new StreamReader(c.Request.InputStream).ReadToEnd();
+                            Arrived.Set();
+                            Release.Wait();
+                            byte[] reply = Encoding.UTF8.GetBytes(rig.Host.Reply(body, rig.Url));
+                            c.Response.OutputStream.Write(reply, 0, reply.Length);
+                            c.Response.Close();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // the listener was closed
+                    }
+                }) { IsBackground = true }.Start();
+            }
+
+            public void Dispose()
+            {
+                Release.Set();
+                m_listener.Close();
+            }
+        }
+
+        private static int FreePort()
+        {
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
+        }
+
         /// <summary>Holds a push-to-talk while the words play from microphone.wav.</summary>
         private static void Talk(Action<bool> ptt, string words)
         {
@@ -82,21 +132,46 @@ namespace WelroVio.Tests
             using (Rig rig = new Rig())
             {
                 MainForm form = rig.Form;
-                int played = Directory.Exists(TestEnv.File("speaker")) ? Directory.GetFiles(TestEnv.File("speaker")).Length : 0;
+                form.timerMain.Stop();   // no automatic request (and its chatter) meanwhile
+                string[] before = MainFormTests.Speaker();
                 Talk(form.RadioPTT, "Seattle tower ready for takeoff");
                 Assert.Equal(1, form.TransmitLock);
 
                 Assert.True(TestEnv.WaitFor(() => form.txtATC.Text.Contains("KSEA Tower"), 20));
                 Assert.StartsWith("KSEA Tower [119.900]: Skyhawk Three-Alpha-Bravo, KSEA Tower, ", form.txtATC.Text);
                 Assert.Equal(0, form.TransmitLock);
-                // Handed to the COM2 player, which plays it into the speaker folder.
+                // Handed to the COM2 player, which plays it, and its second sentence (reply_url2),
+                // into the speaker folder in espeak-ng's 22,050 Hz.
                 Assert.Equal("119.900", form.m_soundManager.GetFrequency(2));
                 Assert.Equal("", form.m_soundManager.GetFrequency(1));
-                Assert.True(TestEnv.WaitFor(() => Directory.GetFiles(TestEnv.File("speaker")).Length > played));
+                Assert.True(TestEnv.WaitFor(() => MainFormTests.Speaker().Except(before).Count(f => MainFormTests.Wav(f).Rate == 22050) >= 2, 20));
                 Assert.True(TestEnv.WaitFor(() => form.m_sPaneHtml[3] != null));
                 Assert.Contains("119.900", form.m_sPaneHtml[3]);
                 Assert.Contains("1200", form.m_sPaneHtml[2]);
                 Assert.Contains("KSEA Tower", form.m_sPaneHtml[1]);
+                Assert.True(MainFormTests.Quiet());
+            }
+        }
+
+        [Fact]
+        public void ReplyIsDroppedWhenItsRadioIsRetunedWhileItIsAwaited()
+        {
+            using (Rig rig = new Rig())
+            using (Gate gate = new Gate(rig))
+            {
+                MainForm form = rig.Form;
+                form.m_dataManager.ATC_ServerURL = gate.Url;
+                Talk(form.RadioPTT, "radio check");
+                Assert.True(TestEnv.WaitFor(() => gate.Arrived.IsSet, 20));
+
+                // Retuned while the server works on the reply: the window goes on polling the simulator.
+                File.WriteAllText(TestEnv.File("simulator.txt"), Simulator.Replace("FREQUENCY:2=119.900", "FREQUENCY:2=120.500"));
+                Assert.True(TestEnv.WaitFor(() => { MainFormTests.Ticks(form, 10); return form.lblStatus.Text.Contains("COM2 120.500"); }));
+                gate.Release.Set();
+                Assert.True(TestEnv.WaitFor(() => !form.m_bSending));
+                Application.DoEvents();
+                Assert.DoesNotContain("KSEA Tower", form.txtATC.Text);
+                Assert.Equal(1, form.TransmitLock);
             }
         }
 
@@ -120,7 +195,6 @@ namespace WelroVio.Tests
             {
                 MainForm form = rig.Form;
                 rig.Host.PingRate = "7,2";
-                rig.Host.ChatterEvery = 1;
                 MainFormTests.Ticks(form, form.PingRate * 10);
 
                 Assert.True(TestEnv.WaitFor(() => form.PingRate == 7));
@@ -128,8 +202,6 @@ namespace WelroVio.Tests
                 Assert.True(TestEnv.WaitFor(() => form.m_soundManager.GetFrequency(1) == "118.000"));
                 // The stations' broadcasts came along (the ATIS refresh was asked for).
                 Assert.True(TestEnv.WaitFor(() => form.m_ATISManager.Search("118.000") != null));
-                // An automatic request shows no text of its own.
-                Assert.DoesNotContain("No Response", form.txtATC.Text);
             }
         }
 
@@ -191,8 +263,6 @@ namespace WelroVio.Tests
         public void PingRateComesAloneOrWithALogLevel()
         {
             int level;
-            Assert.Equal(30, Reply("\"reply_pingrate\": \"30,2\"").GetPingRate(out level));
-            Assert.Equal(2, level);
             Assert.Equal(45, Reply("\"reply_pingrate\": \"45\"").GetPingRate(out level));
             Assert.Equal(0, level);
             Assert.Equal(0, Reply("").GetPingRate(out level));

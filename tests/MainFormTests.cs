@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using NAudio.Wave;
@@ -15,6 +17,8 @@ namespace WelroVio.Tests
     public class MainFormTests
     {
         internal const string Aircraft = "PLANE LATITUDE=47.45\nPLANE LONGITUDE=-122.30\nCOM TRANSMIT:1=1\nCOM RECEIVE:1=1\nCOM RECEIVE:2=1\n";
+        /// <summary>A closed port on this machine: requests fail at once instead of going out.</summary>
+        internal const string ClosedServer = "http://127.0.0.1:9";
 
         internal static void Fly(string lines)
         {
@@ -24,7 +28,7 @@ namespace WelroVio.Tests
         internal static MainForm Start(string lines)
         {
             TestEnv.Init();
-            File.Delete(new DataStorage().GetFilePath("config.ini"));
+            File.WriteAllText(new DataStorage().GetFilePath("config.ini"), "PRIMARY_URL=" + ClosedServer + "\nINDEX_SVR_URL=0\n");
             if (lines == null) File.Delete(TestEnv.File("simulator.txt"));
             else Fly(lines);
             MainForm form = new MainForm();
@@ -37,6 +41,33 @@ namespace WelroVio.Tests
             for (int i = 0; i < count; i++) form.timerMain_Tick(null, EventArgs.Empty);
         }
 
+        /// <summary>The speaker files in the order they were started.</summary>
+        internal static string[] Speaker()
+        {
+            string folder = TestEnv.File("speaker");
+            if (!Directory.Exists(folder)) return new string[0];
+            return Directory.GetFiles(folder).OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f).Split('_').Last())).ToArray();
+        }
+
+        /// <summary>A speaker file's sample rate (0 before its header is on disk), and its seconds once it is finished (-1 while it plays).</summary>
+        internal static (int Rate, double Seconds) Wav(string file)
+        {
+            using (FileStream s = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            {
+                byte[] h = new byte[28];
+                if (s.Read(h, 0, h.Length) < h.Length) return (0, -1);
+                if (BitConverter.ToInt32(h, 4) == 0) return (BitConverter.ToInt32(h, 24), -1);
+                s.Position = 0;
+                using (WaveFileReader r = new WaveFileReader(s)) return (r.WaveFormat.SampleRate, r.TotalTime.TotalSeconds);
+            }
+        }
+
+        /// <summary>Waits until every speaker file is finished: nothing plays into the next test.</summary>
+        internal static bool Quiet()
+        {
+            return TestEnv.WaitFor(() => Speaker().All(f => Wav(f).Seconds >= 0));
+        }
+
         [Fact]
         public void StartsWithoutSimulatorAndLinksOnARetry()
         {
@@ -44,6 +75,7 @@ namespace WelroVio.Tests
             DataStorage saved = new DataStorage();
             saved.EMail = "pilot@example.com";
             saved.Password = "pw";
+            saved.PrimaryURL = ClosedServer;
             saved.SaveUserSettings();
             File.Delete(TestEnv.File("simulator.txt"));
 
@@ -53,13 +85,14 @@ namespace WelroVio.Tests
                 Ticks(form, 10);
                 Assert.Contains("not running", form.lblStatus.Text);
 
-                Fly("COM ACTIVE FREQUENCY:1=119.900;COM ACTIVE FREQUENCY:2=121.300");
+                Fly("COM ACTIVE FREQUENCY:1=119.900;COM ACTIVE FREQUENCY:2=121.300;TRANSPONDER CODE:1=775;TRANSPONDER STATE:1=4");
                 Ticks(form, 126);
                 Assert.True(form.simConnection.IsConnected);
                 Ticks(form, 10);
                 Assert.Contains("linked", form.lblStatus.Text);
                 Assert.Contains("COM1 119.900 ON", form.lblStatus.Text);
                 Assert.Contains("COM2 121.300 ON", form.lblStatus.Text);
+                Assert.Contains("XPDR 0775 ALT", form.lblStatus.Text);
             }
         }
 
@@ -75,41 +108,85 @@ namespace WelroVio.Tests
             Assert.Equal("pw", next.Password);
         }
 
+        /// <summary>Waits until a speech pass of a broadcast started since the given files is playing.</summary>
+        private static bool AtisSpeaking(string[] before)
+        {
+            return TestEnv.WaitFor(() => Speaker().Except(before).Any(f => Wav(f).Rate == 22050 && Wav(f).Seconds < 0));
+        }
+
         [Fact]
-        public void AtisPlaysWhenTunedAndStopsOnRetune()
+        public void AtisPlaysOneBroadcastAtATimeWhenTunedAndNoneWhileTransmitting()
         {
             using (MainForm form = Start("COM ACTIVE FREQUENCY:1=119.900;COM ACTIVE FREQUENCY:2=121.300"))
             {
-                string json = "{\"KSEA\":{\"atis_text\":\"KSEA information Alpha\",\"atis_phonetic\":\"Seattle information alpha\",\"atis_distance\":\"3\",\"atis_frequency\":[\"118.000\"]}}";
+                form.timerMain.Stop();   // each Ticks(form, 10) below is one pass
+                string json = "{\"KSEA\":{\"atis_text\":\"KSEA information Alpha\",\"atis_phonetic\":\"Seattle information alpha\",\"atis_distance\":\"3\",\"atis_frequency\":[\"118.000\"]}," +
+                    "\"KBFI\":{\"atis_text\":\"KBFI information Bravo\",\"atis_phonetic\":\"Boeing bravo\",\"atis_distance\":\"3\",\"atis_frequency\":[\"127.750\"]}}";
                 form.m_ATISManager.Load(System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, System.Text.Json.JsonElement>>(json));
-                Ticks(form, 10);
-                Assert.False(form.m_soundManager.IsATISPlaying(out _));
 
+                // Tuned while the radio is keyed: nothing starts and nothing is shown until the release.
+                form.RadioPTT(true);
                 Fly("COM ACTIVE FREQUENCY:1=119.900;COM ACTIVE FREQUENCY:2=118.000");
+                Ticks(form, 20);
+                Assert.False(form.m_soundManager.IsATISPlaying(out _));
+                form.RadioPTT(false);
+                string[] before = Speaker();
                 Ticks(form, 10);
                 Assert.True(form.m_soundManager.IsATISPlaying(out int iCom));
                 Assert.Equal(2, iCom);
+                Assert.Single(form.txtATC.Lines, l => l.StartsWith("ATIS KSEA"));
                 Assert.Contains("ATIS KSEA [118.000]: KSEA information Alpha", form.txtATC.Text);
 
+                // Retuned straight to the other broadcast while the first speaks: the pass that stops
+                // it starts none; the next, once it has ended, starts the new one.
+                Assert.True(AtisSpeaking(before));
+                Fly("COM ACTIVE FREQUENCY:1=119.900;COM ACTIVE FREQUENCY:2=127.750");
+                Ticks(form, 10);
+                Assert.False(form.m_soundManager.IsATISPlaying(out _));
+                Assert.True(Quiet());
+                before = Speaker();
+                Ticks(form, 10);
+                Assert.True(form.m_soundManager.IsATISPlaying(out iCom));
+                Assert.Equal("127.750", form.m_soundManager.ATIS_Frequency);
+                Assert.Contains("ATIS KBFI [127.750]: KBFI information Bravo", form.txtATC.Text);
+
+                // Only the new broadcast plays: each speech pass since is its text, as long as its first.
+                Func<double[]> passes = () => Speaker().Except(before).Select(Wav).Where(w => w.Rate == 22050 && w.Seconds >= 0).Select(w => w.Seconds).ToArray();
+                Assert.True(TestEnv.WaitFor(() => passes().Length >= 2, 20));
+                Assert.All(passes(), p => Assert.Equal(passes()[0], p, 2));
+
+                // Retuned off the broadcasts: it stops.
+                Assert.True(AtisSpeaking(before = Speaker()));
                 Fly("COM ACTIVE FREQUENCY:1=119.900;COM ACTIVE FREQUENCY:2=121.300");
                 Ticks(form, 10);
-                Assert.True(TestEnv.WaitFor(() => !form.m_soundManager.IsATISPlaying(out _), 3));
+                Assert.False(form.m_soundManager.IsATISPlaying(out _));
+                Assert.True(Quiet());
             }
         }
 
         [Fact]
-        public void RadioAudioStopsWhenItsSpeakerGoesOff()
+        public void RadioAudioStopsWhenItsSpeakerGoesOffOrItIsRetuned()
         {
             using (MainForm form = Start("COM ACTIVE FREQUENCY:1=119.900"))
             {
+                form.timerMain.Stop();
                 string tone = TestEnv.File("tone.wav");
                 WaveFileWriter.CreateWaveFile16(tone, new SignalGenerator(8000, 1).Take(TimeSpan.FromSeconds(5)));
-                form.m_soundManager.PlayAudio_URL(1, "119.900", tone, "text");
-                Assert.True(TestEnv.WaitFor(() => form.m_soundManager.GetFrequency(1) == "119.900", 2));
+                foreach (string change in new[] { "COM ACTIVE FREQUENCY:1=119.900;COM RECEIVE:1=0", "COM ACTIVE FREQUENCY:1=120.500" })
+                {
+                    Fly("COM ACTIVE FREQUENCY:1=119.900");
+                    Ticks(form, 10);
+                    string[] before = Speaker();
+                    form.m_soundManager.PlayAudio_URL(1, "119.900", tone, "text");
+                    Assert.True(TestEnv.WaitFor(() => Speaker().Except(before).Any(f => Wav(f).Rate == 8000)));
 
-                Fly("COM ACTIVE FREQUENCY:1=119.900;COM RECEIVE:1=0");
-                Ticks(form, 10);
-                Assert.True(TestEnv.WaitFor(() => form.m_soundManager.GetFrequency(1) == "", 2));
+                    // Cut short: its file ends before the tone's five seconds.
+                    Fly(change);
+                    Ticks(form, 10);
+                    Assert.True(TestEnv.WaitFor(() => form.m_soundManager.GetFrequency(1) == ""));
+                    Assert.True(Quiet());
+                    Assert.InRange(Wav(Speaker().Except(before).Single(f => Wav(f).Rate == 8000)).Seconds, 0, 4.9);
+                }
             }
         }
 
@@ -143,21 +220,47 @@ namespace WelroVio.Tests
         }
 
         [Fact]
-        public void PressIsRefusedWithTheBuzzerWhileAReplyIsAwaited()
+        public void PressIsRefusedWithTheBuzzerWhileATransmissionAwaitsItsReply()
         {
             using (MainForm form = Start("COM ACTIVE FREQUENCY:1=119.900"))
             {
-                string speaker = TestEnv.File("speaker");
-                Thread.Sleep(1000);
-                int before = Directory.Exists(speaker) ? Directory.GetFiles(speaker).Length : 0;
-
-                form.TransmitLock = 1;
+                form.timerMain.Stop();
+                int ms = SpeechTests.SpeakIntoMicrophone("radio check");
                 form.RadioPTT(true);
-                Assert.True(TestEnv.WaitFor(() => Directory.GetFiles(speaker).Length == before + 1, 2));
-                Thread.Sleep(600);
-                Assert.Equal(before + 1, Directory.GetFiles(speaker).Length);
+                Thread.Sleep(ms);   // held while the words are said
                 form.RadioPTT(false);
                 Assert.Equal(1, form.TransmitLock);
+
+                // Pressed and released again while the words are recognised: the press is refused
+                // with the buzzer (buzz.mp3), the release does nothing, and the transmission goes on
+                // (to a closed port here: no reply, so the lock stays).
+                string[] before = Speaker();
+                form.RadioPTT(true);
+                form.RadioPTT(false);
+                Assert.True(TestEnv.WaitFor(() => Speaker().Except(before).Any(f => Wav(f).Rate == 44100)));
+                Assert.True(TestEnv.WaitFor(() => form.txtATC.Text.Contains("No Response"), 20));
+                Assert.Equal(1, form.TransmitLock);
+                Assert.True(Quiet());
+            }
+        }
+
+        [Fact]
+        public void UnderACommaCultureFrequenciesKeepTheirPointAndTheRegionNamesTheCulture()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                using (MainForm form = Start("COM ACTIVE FREQUENCY:1=119.900;COM ACTIVE FREQUENCY:2=118.000"))
+                {
+                    Ticks(form, 10);
+                    Assert.Contains("COM2 118.000 ON", form.lblStatus.Text);
+                    Assert.StartsWith("fr-FR ", form.m_dataManager.Region);
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
             }
         }
     }
