@@ -44,6 +44,7 @@ namespace WelroVio.Tests
                 File.WriteAllText(TestEnv.File("simulator.txt"), Simulator);
                 File.WriteAllText(new DataStorage().GetFilePath("config.ini"), "PRIMARY_URL=" + Url + "\nINDEX_SVR_URL=0\n");
                 Form = new MainForm();
+                Form.timerMain.Stop();   // the tests tick it: no automatic request (and its chatter) of its own
                 Form.m_dataManager.EMail = "pilot@example.com";
                 Form.m_dataManager.ShortCallsign = "Skyhawk Three-Alpha-Bravo";
                 // Ten passes: the aircraft's data and (every fourth pass) its traffic arrive.
@@ -132,7 +133,6 @@ namespace WelroVio.Tests
             using (Rig rig = new Rig())
             {
                 MainForm form = rig.Form;
-                form.timerMain.Stop();   // no automatic request (and its chatter) meanwhile
                 string[] before = MainFormTests.Speaker();
                 Talk(form.RadioPTT, "Seattle tower ready for takeoff");
                 Assert.Equal(1, form.TransmitLock);
@@ -185,6 +185,7 @@ namespace WelroVio.Tests
                 Talk(form.IntercomPTT, "how long is the flight");
                 Assert.True(TestEnv.WaitFor(() => form.m_soundManager.GetFrequency(0) == "Intercom", 20));
                 Assert.Equal("", form.m_dataManager.IntercomText);
+                Assert.True(MainFormTests.Quiet());
             }
         }
 
@@ -202,6 +203,7 @@ namespace WelroVio.Tests
                 Assert.True(TestEnv.WaitFor(() => form.m_soundManager.GetFrequency(1) == "118.000"));
                 // The stations' broadcasts came along (the ATIS refresh was asked for).
                 Assert.True(TestEnv.WaitFor(() => form.m_ATISManager.Search("118.000") != null));
+                Assert.True(MainFormTests.Quiet());
             }
         }
 

@@ -32,6 +32,7 @@ namespace WelroVio.Tests
             if (lines == null) File.Delete(TestEnv.File("simulator.txt"));
             else Fly(lines);
             MainForm form = new MainForm();
+            form.timerMain.Stop();   // ticked by hand: each Ticks(form, 10) is one pass of the radio checks
             Ticks(form, 3);
             return form;
         }
@@ -119,7 +120,6 @@ namespace WelroVio.Tests
         {
             using (MainForm form = Start("COM ACTIVE FREQUENCY:1=119.900;COM ACTIVE FREQUENCY:2=121.300"))
             {
-                form.timerMain.Stop();   // each Ticks(form, 10) below is one pass
                 string json = "{\"KSEA\":{\"atis_text\":\"KSEA information Alpha\",\"atis_phonetic\":\"Seattle information alpha\",\"atis_distance\":\"3\",\"atis_frequency\":[\"118.000\"]}," +
                     "\"KBFI\":{\"atis_text\":\"KBFI information Bravo\",\"atis_phonetic\":\"Boeing bravo\",\"atis_distance\":\"3\",\"atis_frequency\":[\"127.750\"]}}";
                 form.m_ATISManager.Load(System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, System.Text.Json.JsonElement>>(json));
@@ -169,7 +169,6 @@ namespace WelroVio.Tests
         {
             using (MainForm form = Start("COM ACTIVE FREQUENCY:1=119.900"))
             {
-                form.timerMain.Stop();
                 string tone = TestEnv.File("tone.wav");
                 WaveFileWriter.CreateWaveFile16(tone, new SignalGenerator(8000, 1).Take(TimeSpan.FromSeconds(5)));
                 foreach (string change in new[] { "COM ACTIVE FREQUENCY:1=119.900;COM RECEIVE:1=0", "COM ACTIVE FREQUENCY:1=120.500" })
@@ -224,7 +223,6 @@ namespace WelroVio.Tests
         {
             using (MainForm form = Start("COM ACTIVE FREQUENCY:1=119.900"))
             {
-                form.timerMain.Stop();
                 int ms = SpeechTests.SpeakIntoMicrophone("radio check");
                 form.RadioPTT(true);
                 Thread.Sleep(ms);   // held while the words are said
