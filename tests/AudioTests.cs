@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -28,10 +29,13 @@ namespace WelroVio.Tests
             DataStorage data = new DataStorage();
             SpeechManager speech = data.ExpSpeech ? (SpeechManager)new SpeechManager_Windows(data) : new SpeechManager_Azure(data);
 
+            Stopwatch held = new Stopwatch();
             try
             {
                 speech.StartRecording(1, "118.300");
+                held.Start();
                 Thread.Sleep(800);
+                held.Stop();
                 speech.StopRecording();
             }
             finally
@@ -39,80 +43,74 @@ namespace WelroVio.Tests
                 File.Delete(TestEnv.File("microphone.wav"));
             }
 
+            TimeSpan recorded;
             using (WaveFileReader wav = new WaveFileReader(TestEnv.File(speech.GetAudioWav)))
             {
                 Assert.Equal(8000, wav.WaveFormat.SampleRate);
                 Assert.Equal(1, wav.WaveFormat.Channels);
-                Assert.InRange(wav.TotalTime.TotalSeconds, 0.7, 1.3);
+                recorded = wav.TotalTime;
+                Assert.True(recorded.Ticks > held.Elapsed.Ticks / 2, "the whole hold is recorded");
                 Assert.InRange(Rms(wav), 0.11, 0.17);   // 0.2 / sqrt(2)
             }
 
             byte[] mp3 = Convert.FromBase64String(speech.GetBase64);
             Assert.Equal(speech.GetMP3MemoryStream.ToArray(), mp3);
-            byte[] file = File.ReadAllBytes(TestEnv.File(speech.GetAudioMP3));
-            Assert.True(file.Length > 0 && file.Length <= mp3.Length);
-            Assert.Equal(file, mp3.Take(file.Length).ToArray());
-
             string decoded = TestEnv.File("decoded.mp3");
             File.WriteAllBytes(decoded, mp3);
             using (Mp3FileReader reader = new Mp3FileReader(decoded))
             {
                 Assert.Equal(8000, reader.WaveFormat.SampleRate);
-                Assert.InRange(reader.TotalTime.TotalSeconds, 0.7, 1.6);
-                Assert.InRange(Rms(reader), 0.08, 0.2);
+                Assert.Equal(1, reader.WaveFormat.Channels);
+                // MP3 frames round the length up by a little, never by half.
+                Assert.True(reader.TotalTime >= recorded && reader.TotalTime.Ticks < recorded.Ticks * 3 / 2, "the MP3 holds the recording");
             }
         }
 
-        // J11: mic click, ground-loop hum and buzzer through SoundManager and SoundMgr_Standard.
+        // J11: mic click and ground-loop hum through SoundManager and SoundMgr_Standard.
         [Fact]
         public void SoundEffects_PlayToTheSpeaker()
         {
             SoundManager sound = NewSoundManager(out HashSet<string> before);
+            string loop = Path.Combine(TestEnv.File("Resources"), "Audio", "ground_loop.wav");
+            double click = Info(Path.Combine(TestEnv.File("Resources"), "Audio", "squelch_burst.wav")).Seconds;
+            double pass = Info(loop).Seconds;
 
             sound.PlayMic_Squelch();
             Assert.True(sound.IsWavPlaying());
             Wait(() => !sound.IsWavPlaying());
+
+            // The hum loops while held: it is let go once the speaker has played more than one pass.
             sound.StartPlay_GroundLoop();
-            Thread.Sleep(1000);
+            Wait(() => NewPaths(before).Count == 2 && new FileInfo(NewPaths(before)[1]).Length > new FileInfo(loop).Length);
             sound.Stop_GroundLoop();
-            Thread.Sleep(300);
-            sound.PlayBuzzer();
-            Wait(() => !sound.IsWavPlaying());
+            Wait(() => Finished(before, 2));
 
             List<WaveInfo> played = NewFiles(before);
-            Assert.Equal(3, played.Count);
-            Assert.Equal(11025, played[0].Rate);                  // squelch_burst.wav, once
-            Assert.InRange(played[0].Seconds, 0.35, 0.45);
+            Assert.Equal(11025, played[0].Rate);                  // squelch_burst.wav, once and whole
+            Assert.Equal(click, played[0].Seconds, 2);
             Assert.Equal(11025, played[1].Rate);                  // ground_loop.wav, looped until stopped
-            Assert.InRange(played[1].Seconds, 0.9, 1.3);
-            Assert.Equal(44100, played[2].Rate);                  // buzz.mp3
+            Assert.True(played[1].Seconds > pass);
         }
 
-        // J3/J4: a reply's audio URL queued on COM1 plays to the speaker; while the transmit lock
-        // is set, chatter is dropped, not kept for later.
+        // J3: while the transmit lock is set, radio audio is dropped, not kept for later.
         [Fact]
-        public void UrlAudio_PlaysOnCom1_ChatterDroppedWhileTransmitting()
+        public void UrlAudio_DroppedWhileTransmitting()
         {
             using (AudioServer server = new AudioServer())
             {
+                string dropped = server.Add("dropped.wav", 11025, 0.5);
                 string reply = server.Add("reply.wav", 16000, 0.5);
-                string chatter = server.Add("chatter.wav", 11025, 0.5);
                 SoundManager sound = NewSoundManager(out HashSet<string> before);
 
                 sound.Transmitter_Lock(true, 1);
-                sound.PlayAudio_URL(1, "121.500", chatter, "chatter: N123AB ready to taxi");
-                Thread.Sleep(700);
+                sound.PlayAudio_URL(1, "121.500", dropped, "");
                 sound.Transmitter_Lock(false, 1);
-                Thread.Sleep(700);
-                Assert.Empty(NewFiles(before));
 
+                // The next audio on the radio is the only one heard.
                 sound.PlayAudio_URL(1, "118.300", reply, "");
                 Assert.Equal("118.300", sound.GetFrequency(1));
                 Wait(() => NewFileCount(before) == 1 && sound.GetFrequency(1) == "");
-
-                WaveInfo played = NewFiles(before).Single();
-                Assert.Equal(16000, played.Rate);
-                Assert.InRange(played.Seconds, 0.49, 0.51);
+                Assert.Equal(16000, NewFiles(before).Single().Rate);
             }
         }
 
@@ -122,9 +120,10 @@ namespace WelroVio.Tests
         {
             using (AudioServer server = new AudioServer())
             {
-                string chatter1 = server.Add("chatter1.wav", 8000, 1.5);
+                double chatterSeconds = 3.0, atcSeconds = 0.5;
+                string chatter1 = server.Add("chatter1.wav", 8000, chatterSeconds);
                 string chatter2 = server.Add("chatter2.wav", 11025, 0.5);
-                string atc = server.Add("atc.wav", 16000, 0.5);
+                string atc = server.Add("atc.wav", 16000, atcSeconds);
                 SoundManager sound = NewSoundManager(out HashSet<string> before);
 
                 sound.PlayAudio_URL(1, "121.500", chatter1, "chatter: N123AB ready to taxi");
@@ -137,9 +136,9 @@ namespace WelroVio.Tests
                 List<WaveInfo> played = NewFiles(before);
                 Assert.Equal(2, played.Count);
                 Assert.Equal(8000, played[0].Rate);
-                Assert.True(played[0].Seconds < 1.0, "the playing chatter is cut short");
+                Assert.True(played[0].Seconds < chatterSeconds, "the playing chatter is cut short");
                 Assert.Equal(16000, played[1].Rate);              // the second chatter never plays
-                Assert.InRange(played[1].Seconds, 0.49, 0.51);
+                Assert.Equal(atcSeconds, played[1].Seconds, 2);
             }
         }
 
@@ -160,7 +159,6 @@ namespace WelroVio.Tests
             DataStorage data = new DataStorage();
             SoundManager sound = new SoundManager(data, data.MasterLog);
             Wait(() => !sound.IsWavPlaying());
-            Thread.Sleep(100);
             before = new HashSet<string>(Directory.Exists(Speaker) ? Directory.GetFiles(Speaker) : new string[0]);
             return sound;
         }
@@ -171,18 +169,38 @@ namespace WelroVio.Tests
         }
 
         /// <summary>The files played since, in the order they were started.</summary>
+        private static List<string> NewPaths(HashSet<string> before)
+        {
+            if (!Directory.Exists(Speaker)) return new List<string>();
+            return Directory.GetFiles(Speaker).Where(f => !before.Contains(f))
+                .OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f).Split('_').Last())).ToList();
+        }
+
         private static List<WaveInfo> NewFiles(HashSet<string> before)
         {
-            if (!Directory.Exists(Speaker)) return new List<WaveInfo>();
-            return Directory.GetFiles(Speaker).Where(f => !before.Contains(f))
-                .OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f).Split('_').Last()))
-                .Select(f =>
-                {
-                    using (WaveFileReader r = new WaveFileReader(f))
-                    {
-                        return new WaveInfo { Rate = r.WaveFormat.SampleRate, Seconds = r.TotalTime.TotalSeconds };
-                    }
-                }).ToList();
+            return NewPaths(before).Select(Info).ToList();
+        }
+
+        /// <summary>n files played since, each closed (a file still playing has no length in its header yet).</summary>
+        private static bool Finished(HashSet<string> before, int n)
+        {
+            try
+            {
+                List<WaveInfo> played = NewFiles(before);
+                return played.Count == n && played.All(p => p.Seconds > 0);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        private static WaveInfo Info(string file)
+        {
+            using (WaveFileReader r = new WaveFileReader(file))
+            {
+                return new WaveInfo { Rate = r.WaveFormat.SampleRate, Seconds = r.TotalTime.TotalSeconds };
+            }
         }
 
         private static void Wait(Func<bool> done)

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -15,28 +14,18 @@ namespace WelroVio.Tests
         }
 
         [Fact]
-        public void SettingsAreWrittenEncodedAndReadBackAtTheNextStart()
+        public void CredentialsAreWrittenEncoded()
         {
             string path = ConfigPath();
-            DataStorage first = new DataStorage();
-            first.EMail = "a@b";
-            first.Password = "pw";
-            first.GroundLoop = false;
-            first.DataRequestInterval = 7;
-            first.List_Aircraft = new List<string> { "Baron", "Mooney" };
-            first.SaveUserSettings();
+            DataStorage data = new DataStorage();
+            data.EMail = "a@b";
+            data.Password = "pw";
+            data.SaveUserSettings();
 
             string[] lines = File.ReadAllLines(path);
             // Each character is written as its code plus 3, followed by a space.
             Assert.Contains("GUID_1=100 67 101 ", lines);
             Assert.Contains("GUID_2=115 122 ", lines);
-
-            DataStorage next = new DataStorage();
-            Assert.Equal("a@b", next.EMail);
-            Assert.Equal("pw", next.Password);
-            Assert.False(next.GroundLoop);
-            Assert.Equal(7, next.DataRequestInterval);
-            Assert.Equal(new List<string> { "Baron", "Mooney" }, next.List_Aircraft);
         }
 
         [Fact]

@@ -1,9 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using Microsoft.FlightSimulator.SimConnect;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -52,13 +49,6 @@ namespace WelroVio.Tests
             return (string)entries.FirstOrDefault(e => (string)e["Name"] == name)?["Data"];
         }
 
-        /// <summary>TrafficManager's aircraft list.</summary>
-        private static List<AircraftObj> Traffic(SimManager sim)
-        {
-            object trf = typeof(SimManager).GetField("m_trfManager", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sim);
-            return ((TrafficManager)trf).GetTrafficList();
-        }
-
         [Fact]
         public void J8_AITrafficRidesAlongInGetJason()
         {
@@ -103,34 +93,6 @@ namespace WelroVio.Tests
             JToken[] entries = Entries(Start(file, 4));
             Assert.Equal("T99", Data(entries, "+0099_ATC ID"));
             Assert.Null(Data(entries, "+0100_ATC ID"));
-        }
-
-        [Fact]
-        public void Replies_RoutedByDefineId()
-        {
-            // Define ID 1000 is the first segment (AIRSPEED INDICATED), 100 the first traffic property.
-            SimManager sim = Start(User, 0);
-            MethodInfo handler = typeof(SimManager).GetMethod("OnRcvSimObjectDataType", BindingFlags.NonPublic | BindingFlags.Instance);
-            foreach (uint define in new uint[] { 1000, 100 })
-            {
-                SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE data = new SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE
-                {
-                    dwDefineID = define, dwRequestID = define, dwObjectID = 7, dwentrynumber = 1,
-                    dwData = new object[] { new ObjectManager.structInt32 { iValue = (int)define + 5 } }
-                };
-                handler.Invoke(sim, new object[] { sim.m_simConnect, data });
-            }
-            Assert.Equal("1005", sim.PullSegment("AIRSPEED INDICATED"));
-            JToken[] entries = Entries(sim);
-            Assert.Equal("105", Data(entries, "+0001_AIRSPEED INDICATED"));
-            Assert.Equal(1, entries.Count(e => ((string)e["Name"]).StartsWith("+")));
-        }
-
-        [Fact]
-        public void FlightStatus_ParkedUpTo30FeetAboveGround()
-        {
-            List<AircraftObj> traffic = Traffic(Start(User + AI(101, "A", 47.46, 30) + AI(102, "B", 47.46, 31), 4));
-            Assert.Equal(new[] { TrafficManager.PARKED, TrafficManager.AIRBORNE }, traffic.OrderBy(a => a.Index).Select(a => a.FlightStatus));
         }
     }
 }

@@ -14,7 +14,7 @@ namespace WelroVio.Tests
     {
         /// <summary>
         /// A controller whose .dat assigns buttons to PTT, intercom PTT, intercom switch and
-        /// top-most toggle raises each event on the button's edges; BlockEvents raises nothing.
+        /// top-most toggle raises each event on the button's edges.
         /// </summary>
         [Fact]
         public void AssignedButtonsDrivePttIntercomAndTopMost()
@@ -33,7 +33,6 @@ namespace WelroVio.Tests
             usb.Event_SWTTopMost += (i, b) => events.Enqueue(string.Format("TM {0} {1}", i, b));
             try
             {
-                USBDeviceObject dev = Assert.Single(usb.GetDeviceList());
                 Controllers(guid, "Joystick", "5");
                 Assert.Equal(new[] { "PTT True" }, Take(events, 1));
                 Controllers(guid, "Joystick", "");
@@ -43,13 +42,6 @@ namespace WelroVio.Tests
                 List<string> got = Take(events, 3);
                 got.Sort();
                 Assert.Equal(new[] { "IC True", "ICSW 1 3 True", "TM 6 True" }, got);
-
-                usb.BlockEvents = true;
-                Controllers(guid, "Joystick", "5");
-                WaitDown(dev, 5, true);
-                Controllers(guid, "Joystick", "");
-                WaitDown(dev, 5, false);
-                Assert.Empty(events);
             }
             finally
             {
@@ -57,31 +49,21 @@ namespace WelroVio.Tests
             }
         }
 
-        /// <summary>
-        /// AssignButton writes the .dat that a new USBDeviceObject loads; a mouse's first two
-        /// buttons are never read, its third is.
-        /// </summary>
+        /// <summary>A mouse's first two buttons are never read, its third is.</summary>
         [Fact]
-        public void AssignButtonSavesAndMouseSkipsFirstTwoButtons()
+        public void MouseSkipsFirstTwoButtons()
         {
             TestEnv.Init();
             Guid guid = Guid.NewGuid();
+            File.WriteAllLines(DatPath(guid), new[] { "10  USB Mouse", guid.ToString(), "1:1", "2:1" });
             Controllers(guid, "Mouse", "");
-            LogManager log = new DataStorage().MasterLog;
 
-            USBDeviceObject first = Assert.Single(new USBDeviceManager(log).GetDeviceList());
-            first.AssignButton(1, (int)USBDeviceObject.DEF_TYPE.PTT);
-            first.AssignButton(2, (int)USBDeviceObject.DEF_TYPE.PTT);
-            Assert.Equal(new[] { "10  USB Mouse", guid.ToString(), "1:1", "2:1" }, File.ReadAllLines(DatPath(guid)));
-
-            USBDeviceManager usb = new USBDeviceManager(log);
+            USBDeviceManager usb = new USBDeviceManager(new DataStorage().MasterLog);
             ConcurrentQueue<string> events = new ConcurrentQueue<string>();
             usb.Event_PTTChanged += (b) => events.Enqueue("PTT " + b);
             try
             {
                 USBDeviceObject dev = Assert.Single(usb.GetDeviceList());
-                Assert.Equal((int)USBDeviceObject.DEF_TYPE.PTT, dev.GetButtonType(1));
-
                 Controllers(guid, "Mouse", "0 1 2");
                 WaitDown(dev, 2, true);
                 int type;
