@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -13,31 +14,60 @@ namespace WelroVio.Tests
     public class UsbTests
     {
         /// <summary>
-        /// A controller whose .dat assigns buttons to PTT, intercom PTT, intercom switch and
-        /// top-most toggle raises each event on the button's edges.
+        /// A controller button assigned to radio PTT in its .dat keys the main window's radio:
+        /// held, the window records; released, the recording ends and the transmission waits for
+        /// its reply.
         /// </summary>
         [Fact]
-        public void AssignedButtonsDrivePttIntercomAndTopMost()
+        public void J9_ControllerButtonKeysTheRadioThroughTheWindow()
+        {
+            TestEnv.Init();
+            // A closed loopback port: the request sent on release goes nowhere outside; no automatic requests.
+            File.WriteAllText(new DataStorage().GetFilePath("config.ini"), "PRIMARY_URL=http://127.0.0.1:9\nINDEX_SVR_URL=0\nDATA_INTERVAL=3600\n");
+            File.WriteAllText(TestEnv.File("simulator.txt"), MainFormTests.Aircraft + "COM ACTIVE FREQUENCY:1=119.900\n");
+            Guid guid = Guid.NewGuid();
+            File.WriteAllLines(DatPath(guid), new[] { "10  Stick", guid.ToString(), "3:1" });
+            Controllers(guid, "Joystick", "");
+
+            MainForm form = new MainForm();
+            BindingFlags own = BindingFlags.NonPublic | BindingFlags.Instance;
+            SpeechManager speech = (SpeechManager)typeof(MainForm).GetField("m_speechManager", own).GetValue(form);
+            try
+            {
+                MainFormTests.Ticks(form, 3);
+                Controllers(guid, "Joystick", "3");
+                Assert.True(TestEnv.WaitFor(() => speech.IsRecording, 5));
+                Controllers(guid, "Joystick", "");
+                Assert.True(TestEnv.WaitFor(() => !speech.IsRecording && form.TransmitLock == 1, 5));
+                // The request finds no server; the window says so before it closes.
+                Assert.True(TestEnv.WaitFor(() => form.txtATC.Text.Contains("No Response") && !form.m_soundManager.IsWavPlaying(), 15));
+            }
+            finally
+            {
+                form.Dispose();
+                Stop((USBDeviceManager)typeof(MainForm).GetField("m_usbManager", own).GetValue(form));
+            }
+        }
+
+        /// <summary>
+        /// Assigned buttons raise the intercom PTT, intercom switch and top-most toggle events.
+        /// </summary>
+        [Fact]
+        public void AssignedButtonsDriveIntercomAndTopMost()
         {
             TestEnv.Init();
             Guid guid = Guid.NewGuid();
             // The .dat the user writes: name, GUID, then "button:type" lines.
-            File.WriteAllLines(DatPath(guid), new[] { "10  Stick", guid.ToString(), "5:1", "6:2", "7:3", "9:6" });
+            File.WriteAllLines(DatPath(guid), new[] { "10  Stick", guid.ToString(), "6:2", "7:3", "9:6" });
             Controllers(guid, "Joystick", "");
 
             USBDeviceManager usb = new USBDeviceManager(new DataStorage().MasterLog);
             ConcurrentQueue<string> events = new ConcurrentQueue<string>();
-            usb.Event_PTTChanged += (b) => events.Enqueue("PTT " + b);
             usb.Event_PTTIntercom += (b) => events.Enqueue("IC " + b);
             usb.Event_SWTIntercom += (f, s, b) => events.Enqueue(string.Format("ICSW {0} {1} {2}", f, s, b));
             usb.Event_SWTTopMost += (i, b) => events.Enqueue(string.Format("TM {0} {1}", i, b));
             try
             {
-                Controllers(guid, "Joystick", "5");
-                Assert.Equal(new[] { "PTT True" }, Take(events, 1));
-                Controllers(guid, "Joystick", "");
-                Assert.Equal(new[] { "PTT False" }, Take(events, 1));
-
                 Controllers(guid, "Joystick", "6 7 9");
                 List<string> got = Take(events, 3);
                 got.Sort();
