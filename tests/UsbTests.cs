@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -30,8 +29,7 @@ namespace WelroVio.Tests
             Controllers(guid, "Joystick", "");
 
             MainForm form = new MainForm();
-            BindingFlags own = BindingFlags.NonPublic | BindingFlags.Instance;
-            SpeechManager speech = (SpeechManager)typeof(MainForm).GetField("m_speechManager", own).GetValue(form);
+            SpeechManager speech = form.m_speechManager;
             try
             {
                 MainFormTests.Ticks(form, 3);
@@ -45,7 +43,7 @@ namespace WelroVio.Tests
             finally
             {
                 form.Dispose();
-                Stop((USBDeviceManager)typeof(MainForm).GetField("m_usbManager", own).GetValue(form));
+                Stop(form.m_usbManager);
             }
         }
 

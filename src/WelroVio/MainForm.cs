@@ -32,8 +32,8 @@ namespace WelroVio
         public int PingRate = 5;                                        // seconds between automatic requests
         public int TransmitLock = 0;                                    // 1 from a radio release until its reply is handled
 
-        private SpeechManager m_speechManager = null;
-        private USBDeviceManager m_usbManager = null;
+        internal SpeechManager m_speechManager = null;
+        internal USBDeviceManager m_usbManager = null;
         private LogManager Logger = null;
 
         internal bool m_bSending = false;                               // a request is built and posted
