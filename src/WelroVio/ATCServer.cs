@@ -91,7 +91,7 @@ namespace WelroVio
 
             // Set the full API endpoint URL
             m_apiUrl = m_dataManager.ATC_ServerURL + "/api/api.html";
-            // Create the JSON payload; the main window's poll of the simulator waits meanwhile
+            // Create the JSON payload; the main window skips its poll of the simulator meanwhile
             string jsonPayload;
             lock (m_SimManager) jsonPayload = m_SimManager.GetJason("TRANSMIT", sSrcSpeech, speechBuffer, sAudio64);
 
