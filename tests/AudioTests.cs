@@ -72,8 +72,8 @@ namespace WelroVio.Tests
         {
             SoundManager sound = NewSoundManager(out HashSet<string> before);
             string loop = Path.Combine(TestEnv.File("Resources"), "Audio", "ground_loop.wav");
-            double click = Info(Path.Combine(TestEnv.File("Resources"), "Audio", "squelch_burst.wav")).Seconds;
-            double pass = Info(loop).Seconds;
+            double click = MainFormTests.Wav(Path.Combine(TestEnv.File("Resources"), "Audio", "squelch_burst.wav")).Seconds;
+            double pass = MainFormTests.Wav(loop).Seconds;
 
             sound.PlayMic_Squelch();
             Assert.True(sound.IsWavPlaying());
@@ -85,7 +85,7 @@ namespace WelroVio.Tests
             sound.Stop_GroundLoop();
             Wait(() => Finished(before, 2));
 
-            List<WaveInfo> played = NewFiles(before);
+            List<(int Rate, double Seconds)> played = NewFiles(before);
             Assert.Equal(11025, played[0].Rate);                  // squelch_burst.wav, once and whole
             Assert.Equal(click, played[0].Seconds, 2);
             Assert.Equal(11025, played[1].Rate);                  // ground_loop.wav, looped until stopped
@@ -133,7 +133,7 @@ namespace WelroVio.Tests
                 Wait(() => NewFileCount(before) == 2);
                 Wait(() => sound.GetFrequency(1) == "");
 
-                List<WaveInfo> played = NewFiles(before);
+                List<(int Rate, double Seconds)> played = NewFiles(before);
                 Assert.Equal(2, played.Count);
                 Assert.Equal(8000, played[0].Rate);
                 Assert.True(played[0].Seconds < chatterSeconds, "the playing chatter is cut short");
@@ -143,12 +143,6 @@ namespace WelroVio.Tests
         }
 
         // ---- helpers ----------------------------------------------------------------------
-
-        private class WaveInfo
-        {
-            public int Rate;
-            public double Seconds;
-        }
 
         private static string Speaker { get { return TestEnv.File("speaker"); } }
 
@@ -171,36 +165,19 @@ namespace WelroVio.Tests
         /// <summary>The files played since, in the order they were started.</summary>
         private static List<string> NewPaths(HashSet<string> before)
         {
-            if (!Directory.Exists(Speaker)) return new List<string>();
-            return Directory.GetFiles(Speaker).Where(f => !before.Contains(f))
-                .OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f).Split('_').Last())).ToList();
+            return MainFormTests.Speaker().Where(f => !before.Contains(f)).ToList();
         }
 
-        private static List<WaveInfo> NewFiles(HashSet<string> before)
+        private static List<(int Rate, double Seconds)> NewFiles(HashSet<string> before)
         {
-            return NewPaths(before).Select(Info).ToList();
+            return NewPaths(before).Select(MainFormTests.Wav).ToList();
         }
 
-        /// <summary>n files played since, each closed (a file still playing has no length in its header yet).</summary>
+        /// <summary>n files played since, each closed.</summary>
         private static bool Finished(HashSet<string> before, int n)
         {
-            try
-            {
-                List<WaveInfo> played = NewFiles(before);
-                return played.Count == n && played.All(p => p.Seconds > 0);
-            }
-            catch (Exception)
-            {
-                return false;
-            }
-        }
-
-        private static WaveInfo Info(string file)
-        {
-            using (WaveFileReader r = new WaveFileReader(file))
-            {
-                return new WaveInfo { Rate = r.WaveFormat.SampleRate, Seconds = r.TotalTime.TotalSeconds };
-            }
+            List<(int Rate, double Seconds)> played = NewFiles(before);
+            return played.Count == n && played.All(p => p.Seconds > 0);
         }
 
         private static void Wait(Func<bool> done)
