@@ -195,8 +195,9 @@ namespace WelroVio
                 if (m_SpeechRecorder != null)
                 {
                     Logger.Report((int)SeverityLog.Warn, logCat, "Attempting to Stop Receiver");
-                    Task task = Task.Run(async () => await m_SpeechRecorder.StopContinuousRecognitionAsync().ConfigureAwait(false));
-                    m_SpeechRecorder.Dispose();
+                    // The old recogniser is disposed on that thread once its stop has run, not in its own event.
+                    SpeechRecognizer oldRecorder = m_SpeechRecorder;
+                    Task task = Task.Run(async () => { await oldRecorder.StopContinuousRecognitionAsync().ConfigureAwait(false); oldRecorder.Dispose(); });
                     m_SpeechRecorder = null;
                 }
                 Logger.Report((int)SeverityLog.Warn, logCat, "Speech Attempting Reconnect");
