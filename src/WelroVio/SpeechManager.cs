@@ -197,7 +197,7 @@ namespace WelroVio
         {
             StopRecording_Core();
 
-            m_waveIn.StopRecording();
+            m_waveIn?.StopRecording();
 
             SaveRecording(m_RawMemoryStream, m_sAudioWav);
 
@@ -206,7 +206,7 @@ namespace WelroVio
             m_MP3MemoryStream = ConvertTo_MP3(m_RawMemoryStream);
             m_sBase64 = ConvertMp3StreamToBase64(m_MP3MemoryStream);
 
-            m_waveIn.Dispose();
+            m_waveIn?.Dispose();
             IsRecording = false;
             m_waveIn = null;
         }
