@@ -24,6 +24,8 @@ namespace WelroVio.Tests
         public void Ptt_RecordingBecomesWavMp3AndBase64()
         {
             TestEnv.Init();
+            GC.Collect();   // earlier tests' recorders delete HoldAudio.* when they are finalized
+            GC.WaitForPendingFinalizers();
             // A 22.05 kHz stereo microphone, recorded as 8 kHz mono and boosted four times.
             WaveFileWriter.CreateWaveFile(TestEnv.File("microphone.wav"), Tone(22050, 2, 0.05, 2.0).ToWaveProvider16());
             DataStorage data = new DataStorage();
@@ -55,6 +57,7 @@ namespace WelroVio.Tests
 
             byte[] mp3 = Convert.FromBase64String(speech.GetBase64);
             Assert.Equal(speech.GetMP3MemoryStream.ToArray(), mp3);
+            Assert.Equal(mp3, File.ReadAllBytes(TestEnv.File(speech.GetAudioMP3)));   // the saved MP3 is the one sent
             string decoded = TestEnv.File("decoded.mp3");
             File.WriteAllBytes(decoded, mp3);
             using (Mp3FileReader reader = new Mp3FileReader(decoded))

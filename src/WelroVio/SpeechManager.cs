@@ -291,6 +291,7 @@ namespace WelroVio
                         using (LameMP3FileWriter mp3Writer = new LameMP3FileWriter(memoryStream, rawSourceWaveStream.WaveFormat, 128))
                         {
                             rawSourceWaveStream.CopyTo(mp3Writer);
+                            mp3Writer.Dispose(); // writes the last frames before the copy below
 
                             memoryStream.Position = 0; // Reset the position of the memory stream
                             using (FileStream fileStream = new FileStream(m_sAudioMP3, FileMode.Create, FileAccess.Write))
