@@ -95,6 +95,21 @@ namespace WelroVio.Tests
             Assert.True(played[1].Seconds > pass);
         }
 
+        // J11: the standard player's own squelch burst is heard whole, not stopped as it starts.
+        [Fact]
+        public void StandardPlayerSquelch_PlaysWhole()
+        {
+            TestEnv.Init();
+            DataStorage data = new DataStorage();
+            SoundMgr_Standard player = new SoundMgr_Standard(data, data.MasterLog);
+            HashSet<string> before = new HashSet<string>(MainFormTests.Speaker());
+            double click = MainFormTests.Wav(Path.Combine(TestEnv.File("Resources"), "Audio", "squelch_burst.wav")).Seconds;
+
+            player.PlayMic_Squelch();
+            Wait(() => Finished(before, 1));
+            Assert.Equal(click, NewFiles(before).Single().Seconds, 2);
+        }
+
         // J3: while the transmit lock is set, radio audio is dropped, not kept for later.
         [Fact]
         public void UrlAudio_DroppedWhileTransmitting()

@@ -101,6 +101,7 @@ namespace WelroVio
         public void PlayMic_Squelch()
         {
             string sWavFile = @"Resources/Audio/squelch_burst.wav";
+            m_bIsWavPlaying = true;
             Thread t = new Thread(new ParameterizedThreadStart(WavAudio_Thread));
             t.Start(sWavFile);
         }
