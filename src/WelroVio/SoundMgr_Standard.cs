@@ -15,6 +15,7 @@ namespace WelroVio
         int logCat = 5;
         private bool m_bIsLoopPlaying = false;
         private bool m_bIsWavPlaying = false;
+        private int m_iWavCount = 0;
         public bool IsWavPlaying { get { return m_bIsWavPlaying; } }
 
         public SoundMgr_Standard(DataStorage dataManager, LogManager Logger) : base(dataManager, Logger)
@@ -32,6 +33,7 @@ namespace WelroVio
                 // The flag is set before the thread starts, so IsWavPlaying reads true as soon as
                 // this returns.
                 m_bIsWavPlaying = true;
+                Interlocked.Increment(ref m_iWavCount);
                 Thread t = new Thread(new ParameterizedThreadStart(WavAudio_Thread));
                 t.IsBackground = true;
                 t.Start(sWavFile);
@@ -72,8 +74,8 @@ namespace WelroVio
                 Logger.Report((int)SeverityLog.Warn, logCat, $"AUDIO Exception - in WavAudio_Thread  " + e.Message);
             }
             // This runs after a normal end and after an exception, so IsWavPlaying falls back to
-            // false.
-            m_bIsWavPlaying = false;
+            // false once the last one-shot sound has ended.
+            if (Interlocked.Decrement(ref m_iWavCount) == 0) m_bIsWavPlaying = false;
         }
 
       
@@ -102,6 +104,7 @@ namespace WelroVio
         {
             string sWavFile = @"Resources/Audio/squelch_burst.wav";
             m_bIsWavPlaying = true;
+            Interlocked.Increment(ref m_iWavCount);
             Thread t = new Thread(new ParameterizedThreadStart(WavAudio_Thread));
             t.Start(sWavFile);
         }
