@@ -146,7 +146,6 @@ namespace WelroVio
         private void GroundLoop_Thread(object argument)
         {
             string sAudioFile = (string)argument;
-            m_bIsLoopPlaying = true;
             try
             {
                 MMDevice device = GetAudioDevice();
