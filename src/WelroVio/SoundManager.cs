@@ -68,7 +68,7 @@ namespace WelroVio
             // use the url play as a stream player
             m_PlayerList = new List<PrinoTo.SoundMgr_URL>();
 
-            Logger.Report(logCat, logCat, $"SOUND MGR - Intercom Init Player");
+            Logger.Report((int)SeverityLog.Note, logCat, $"SOUND MGR - Intercom Init Player");
             PrinoTo.SoundMgr_URL player1 = new PrinoTo.SoundMgr_URL(0, m_dataManager, Logger);
             m_PlayerList.Add(player1);
 
