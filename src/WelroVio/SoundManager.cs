@@ -256,6 +256,7 @@ namespace WelroVio
             {
                 bHasRegion = m_SoundATIS.SelectVoiceByGender(sSynth, "125.000");
             }
+            sSynth.Dispose();
                 return bHasRegion;
         }
 
