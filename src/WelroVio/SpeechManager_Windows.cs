@@ -86,12 +86,12 @@ namespace WelroVio
             Choices choices = new Choices(new string[] { "request", "ground", "taxi", "skyhawk", "take-off", "flight", "following",
                                 "cleared", "bravo", "charlie", "delta", "alpha", "echo","hold", "short", "Altimeter", "Wind",
                                 "below", "East", "West", "South", "North", "Tower", "Departure", "Arrival", "Check", "Radio",
-                                "Ramp", "Permission", "Progressive", "Level", "Altitude", "Runway", "Actove", "Hold", "short",
+                                "Ramp", "Permission", "Progressive", "Level", "Altitude", "Runway", "Active", "Hold", "short",
                                 "Take-Off", "Contact", "Over", "Climbing", "Descending", "Vector", "Foxtrot", "Golf", "Hotel",
-                                "India", "Juliet", "Kilo", "Lima", "november", "oscar", "papa", "qubec", "seiarra", "tango",
-                                "uniform", "victor", "whiskey", "uniform", "yankee", "X-ray", "Land", "Landing", "Say-agin",
+                                "India", "Juliet", "Kilo", "Lima", "november", "oscar", "papa", "quebec", "sierra", "tango",
+                                "uniform", "victor", "whiskey", "zulu", "yankee", "X-ray", "Land", "Landing", "Say-again",
                                 "repeat", "looking", "in-sight", "Gas", "Fuel", "transition", "below", "above", "Skylane",
-                                "Cessna", "Piper", "Bonanza", "Mooney", "diamond", "Helocopter", "VFR", "IFR", "mayday", "emergency"});
+                                "Cessna", "Piper", "Bonanza", "Mooney", "diamond", "Helicopter", "VFR", "IFR", "mayday", "emergency"});
             Grammar grammar = new Grammar(new GrammarBuilder(choices));
             m_Recorder.LoadGrammar(grammar);
         }
