@@ -146,6 +146,7 @@ namespace WelroVio
         private void GroundLoop_Thread(object argument)
         {
             string sAudioFile = (string)argument;
+            m_bIsLoopPlaying = true;
             try
             {
                 MMDevice device = GetAudioDevice();
