@@ -74,6 +74,8 @@ namespace WelroVio.Tests
             public readonly ManualResetEventSlim Arrived = new ManualResetEventSlim();
             public readonly ManualResetEventSlim Release = new ManualResetEventSlim();
             public readonly string Url = "http://127.0.0.1:" + FreePort();
+            /// <summary>When set, the reply body sent instead of the stand-in's.</summary>
+            public string Body;
             private readonly HttpListener m_listener = new HttpListener();
 
             public Gate(Rig rig)
@@ -90,7 +92,7 @@ namespace WelroVio.Tests
                             string body = new StreamReader(c.Request.InputStream).ReadToEnd();
                             Arrived.Set();
                             Release.Wait();
-                            byte[] reply = Encoding.UTF8.GetBytes(rig.Host.Reply(body, rig.Url));
+                            byte[] reply = Encoding.UTF8.GetBytes(Body ?? rig.Host.Reply(body, rig.Url));
                             c.Response.OutputStream.Write(reply, 0, reply.Length);
                             c.Response.Close();
                         }
@@ -236,6 +238,21 @@ namespace WelroVio.Tests
                 form.btnReset_Click(null, EventArgs.Empty);
                 Assert.True(TestEnv.WaitFor(() => form.txtATC.Text.Contains("ATC history was reset")));
                 Assert.Equal(0, rig.Host.HistoryCount("pilot@example.com"));
+            }
+        }
+
+        [Fact]
+        public void EmptyReplyIsTakenAsEmptyNotAsAJsonError()
+        {
+            using (Rig rig = new Rig())
+            using (Gate gate = new Gate(rig) { Body = "" })
+            {
+                rig.Form.m_dataManager.ATC_ServerURL = gate.Url;
+                gate.Release.Set();
+                ATCServer atc = new ATCServer(rig.Form, 2, "119.900");
+                atc.SendRequest(MainForm.SRC_TYPE.radio, "radio check", "");
+                Assert.True(gate.Arrived.IsSet);
+                Assert.Equal(0, atc.ErrorFlag);
             }
         }
 

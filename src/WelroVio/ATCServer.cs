@@ -152,7 +152,7 @@ namespace WelroVio
                         // Read the response content
                          responseContent = await response.Content.ReadAsStringAsync();
                         
-                        if (responseContent != null)
+                        if (!string.IsNullOrEmpty(responseContent))
                         {
                             JsonDocument jReply;
                             try
@@ -313,7 +313,7 @@ namespace WelroVio
                 catch(Exception ex)
                 {
                     m_iErrFlag = 301;
-                    String debug = string.Format(string.Format("ATC Packet Status code: {0} {1}", m_iErrFlag, ex.Message));
+                    String debug = string.Format("ATC Packet Status code: {0} {1}", m_iErrFlag, ex.Message);
                     Logger.Report(1, 3, debug);
                     // Unlike the empty-reply path, this shows "No Response" whatever the source,
                     // including automatic requests.
