@@ -49,7 +49,7 @@ namespace WelroVio
             var searcher = new System.Management.ManagementObjectSearcher("SELECT SerialNumber FROM Win32_BaseBoard");
             foreach (var obj in searcher.Get())
             {
-                sAddr = obj["SerialNumber"].ToString();
+                sAddr = obj["SerialNumber"]?.ToString();
             }
             return sAddr;
         }
