@@ -70,8 +70,10 @@ namespace WelroVio
 
                 string sXeyn = "Build:";
                 sXeyn += "Release";
+#if DEBUG
                 sXeyn = "Build:";
                 sXeyn += "Debug";
+#endif
 
                 // The stamp uses the assembly file's last write time in yyyy.MM.dd.HH.mm form, so
                 // it changes with each rebuild, not with the app version.
@@ -114,8 +116,9 @@ namespace WelroVio
                     oFile.Close();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.Report(1, 1, "Release Notes Not Written - " + ex.Message);
             }
         }
         private void RmvVersionNotes (string directoryPath)
