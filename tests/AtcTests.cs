@@ -294,5 +294,15 @@ namespace WelroVio.Tests
             Assert.Equal(new[] { "KBFI", "KSEA" }, dump.ATIS_JSON.Keys.OrderBy(k => k).ToArray());
             Assert.Null(Reply("\"atis_dump\": [{\"KSEA\": {}}]").ATIS_JSON);
         }
+
+        [Fact]
+        public void AtisDumpEntryWithANumberLeavesTheOtherBroadcastsFound()
+        {
+            ReplyManager dump = Reply("\"atis_dump\": {\"KSEA\": {\"atis_distance\": 3}, \"KBFI\": {\"atis_frequency\": [\"127.750\"]}}");
+            DataStorage data = new DataStorage();
+            ATISManager atis = new ATISManager(data, data.MasterLog);
+            atis.Load(dump.ATIS_JSON);
+            Assert.Equal("KBFI", atis.Search("127.750")?.Name);
+        }
     }
 }

@@ -181,24 +181,28 @@ namespace WelroVio
             m_updateBlock = true;
             Logger.Report(1, logCat, "ATIS: Update - Rebuilding Buffer");
 
-            if (atisData.Count > 0)
+            try
             {
-                m_atisListing.Clear();
-                foreach (var atisEntry in atisData)
+                if (atisData.Count > 0)
                 {
-                    ATIS_Broadcast broascatObj = new ATIS_Broadcast(atisEntry.Key, atisEntry.Value);
-                    if (broascatObj != null)
+                    m_atisListing.Clear();
+                    foreach (var atisEntry in atisData)
                     {
-                        m_atisListing.Add(broascatObj);
+                        ATIS_Broadcast broascatObj = new ATIS_Broadcast(Logger, atisEntry.Key, atisEntry.Value);
+                        if (broascatObj != null)
+                        {
+                            m_atisListing.Add(broascatObj);
+                        }
+
+
                     }
-
-
                 }
             }
-
-
-            // Update block released
-            m_updateBlock = false;
+            finally
+            {
+                // Update block released
+                m_updateBlock = false;
+            }
 
 
         } // End of Load

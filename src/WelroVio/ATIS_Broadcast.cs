@@ -65,8 +65,9 @@ namespace WelroVio
         /// Every JSON property is optional, and a missing one keeps its default. An exception
         /// partway keeps the fields read before it.
         /// </summary>
-        public ATIS_Broadcast(string name, JsonElement dataElement)
+        public ATIS_Broadcast(LogManager log, string name, JsonElement dataElement)
         {
+            Logger = log;
 
             m_sName = name;
             m_iVoice = 0;     // Standard Voice.. For Now not used.
