@@ -279,6 +279,13 @@ namespace WelroVio.Tests
         }
 
         [Fact]
+        public void AtisReplyHasTextAndPhoneticAndNoUrl()
+        {
+            Assert.True(Reply("\"reply_text\": \"KSEA information Alpha\", \"reply_phonetic\": \"Seattle information alpha\"").IsATIS());
+            Assert.False(Reply("\"reply_url\": \"u\", \"reply_text\": \"t\", \"reply_phonetic\": \"p\"").IsATIS());
+        }
+
+        [Fact]
         public void PingRateComesAloneOrWithALogLevel()
         {
             int level;

@@ -61,6 +61,7 @@ namespace WelroVio
                     if (response.TryGetProperty("reply_com", out JsonElement rspcom)) m_iRspCOM = rspcom.GetInt32();
                     if (response.TryGetProperty("reply_pingrate", out JsonElement rsping)) m_sPingRate = rsping.GetString();
                     if (response.TryGetProperty("reply_text", out JsonElement rsptext)) m_sRspText = rsptext.GetString();
+                    if (response.TryGetProperty("reply_phonetic", out JsonElement rspphon)) m_sRspPhonetic = rspphon.GetString();
                     if (response.TryGetProperty("reply_position", out JsonElement rspwhere)) m_sSource = rspwhere.GetString();
                     if (response.TryGetProperty("reply_url", out JsonElement rspurl)) m_sRspURL = rspurl.GetString();
                     if (response.TryGetProperty("reply_url2", out JsonElement rspurl2)) m_sRspURL2 = rspurl2.GetString();
@@ -166,7 +167,7 @@ namespace WelroVio
         public int GetPingRate(out int loglevel)
         {
             loglevel = 0;
-            if (m_sPingRate == "") return 0;
+            if (string.IsNullOrEmpty(m_sPingRate)) return 0;
             String[] sub = m_sPingRate.Split( new char[] {','} );
             if (sub.Length > 1)
             {
