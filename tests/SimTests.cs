@@ -67,6 +67,20 @@ namespace WelroVio.Tests
         }
 
         [Fact]
+        public void J8_EachAircraftKeepsItsOwnDataWhenEntryNumbersShift()
+        {
+            SimManager sim = Start(User + AI(101, "HBJVA", 47.46, 4) + AI(102, "DLH4", 47.5, 3000), 4);
+            // Before the next request: HBJVA leaves the radius, N3 comes in ahead of DLH4, which moves.
+            File.WriteAllText(TestEnv.File("simulator.txt"), User + AI(103, "N3", 47.47, 4) + AI(101, "HBJVA", 48.5, 4) + AI(102, "DLH4", 47.49, 3000));
+            Poll(sim, 4);
+            JToken[] entries = Entries(sim);
+            Assert.Equal("HBJVA", Data(entries, "+0001_ATC ID"));
+            Assert.Equal("DLH4", Data(entries, "+0002_ATC ID"));
+            Assert.Equal("47.49", Data(entries, "+0002_PLANE LATITUDE"));
+            Assert.Equal("N3", Data(entries, "+0003_ATC ID"));
+        }
+
+        [Fact]
         public void J1_LinkRetriedEvery126PassesUntilSimulatorRuns()
         {
             SimManager sim = Start(null, 125);

@@ -10,7 +10,7 @@ using System.IO;
 namespace WelroVio
 {
     /// <summary>
-    /// Keeps one AircraftObj per SimConnect entry number of the by-type traffic request and fills
+    /// Keeps one AircraftObj per SimConnect object ID of the by-type traffic request and fills
     /// it with the properties listed in LoadTrafficProperties. Also wraps the AI create, remove and
     /// engine-shutdown calls.
     /// </summary>
@@ -226,7 +226,7 @@ namespace WelroVio
             // Only list AI Traffic, ignor our aircraft, TRAFFIC
             if (data.dwDefineID < SEGMENT_INDEX)                                                // Only I.D. Less Then 1000 is AI_TRAF                                                                                                
             {
-                // The entry number, not the object ID, is the key used to find the aircraft in
+                // The object ID, not the entry number, is the key used to find the aircraft in
                 // GetTrafficObject.
                 int iEntryNumber = (int)data.dwentrynumber;                                     // Rank of entry, Object # - mass list
                 int iTrafRef = (int)data.dwDefineID;                                            // Radar Traffic Reference #
@@ -315,8 +315,8 @@ namespace WelroVio
             return iNumber;
         }
         /// <summary>
-        /// Looks the aircraft up by entry number, not by object ID, and creates it on first sight.
-        /// An existing entry keeps the aircraft ID it was created with.
+        /// Looks the aircraft up by object ID, not by entry number, and creates it on first sight.
+        /// An existing entry keeps the entry number it was created with.
         /// </summary>
         private AircraftObj GetTrafficObject(int iAircraftID, int iListRef)
         {
@@ -326,7 +326,7 @@ namespace WelroVio
             foreach (AircraftObj oObj in m_trafficList)
             {
                 if (oObj != null)
-                    if (oObj.Index == iListRef) return oObj;                    // Reference the OBJECT by the Current IndexNumber
+                    if (oObj.AircraftID == iAircraftID) return oObj;            // Reference the OBJECT by its Object ID, entry numbers shift
                 iNumber++;
             }
             AircraftObj oNew = new AircraftObj(iAircraftID, iListRef, CRE_REQUEST);
@@ -356,7 +356,7 @@ namespace WelroVio
                 }
                 //                                                      New Property, add to collection for traffic object
                 ObjectManager oNew = new ObjectManager(iRef, objData);
-                oNew.TrafficID = iAircaftRef;                   // Not Used - Prepared, it goes in entries list
+                oNew.TrafficID = m_trafficList.IndexOf(oReference) + 1;   // Its aircraft's place in the list names it in GetJason
                 oReference.AddToProperties(oNew);
 
                 if (iRef == m_iParkedTag)
