@@ -112,7 +112,7 @@ namespace WelroVio
                 Pitch = 0.0,
                 Bank = 0,
                 Heading = 270,
-                OnGround = 0,
+                OnGround = 1,
                 Airspeed = 0
             };
 
