@@ -12,7 +12,7 @@ namespace WelroVio.Tests
     /// </summary>
     public class SimTests
     {
-        private const string User = "COM ACTIVE FREQUENCY:1=124.850\nATC ID=N172SP\nPLANE LATITUDE=47.4582\nPLANE LONGITUDE=8.5555\n";
+        private const string User = "COM ACTIVE FREQUENCY:1=124.850\nATC ID=N172SP\nPLANE LATITUDE=47.4582\nPLANE LONGITUDE=8.5555\nPLANE HEADING DEGREES TRUE=1.5708\n";
 
         private static string AI(int id, string tail, double lat, int agl)
         {
@@ -62,6 +62,7 @@ namespace WelroVio.Tests
             Assert.Equal("N172SP", Data(entries, "ATC ID"));
             Assert.Equal("47.4582", Data(entries, "PLANE LATITUDE"));
             Assert.Equal("124.85", Data(entries, "COM ACTIVE FREQUENCY:1"));
+            Assert.Equal("1.5708", Data(entries, "PLANE HEADING DEGREES TRUE"));
             // GetJason hands each pass's traffic on once.
             Assert.Null(Data(Entries(sim), "+0001_ATC ID"));
         }

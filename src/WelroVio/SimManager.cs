@@ -329,7 +329,7 @@ namespace WelroVio
                 }
                 catch (Exception ex) {
                     Logger.Report(1,logCat, "SIMCONNECT - Failed on request for Traffic data");
-                    Logger.Report(logCat,1, ex.Message);
+                    Logger.Report(1,logCat, ex.Message);
                     OnRecvQuit(m_simConnect, null);
                 }
             }
@@ -506,11 +506,11 @@ namespace WelroVio
             list.Add(new ObjectManager(segIndex++, "CIRCUIT COM ON:4", "sim/atc/com2_active", "", "Bool", SIMCONNECT_DATATYPE.INT32));
             list.Add(new ObjectManager(segIndex++, "CIRCUIT COM ON:5", "sim/atc/com2_active", "", "Bool", SIMCONNECT_DATATYPE.INT32));
             list.Add(new ObjectManager(segIndex++, "COLLECTIVE POSITION", "", "", "Percent", SIMCONNECT_DATATYPE.INT32));
-            list.Add(new ObjectManager(segIndex++, "COM ACTIVE BEARING:1", "", "", "Radians", SIMCONNECT_DATATYPE.INT32));
-            list.Add(new ObjectManager(segIndex++, "COM ACTIVE BEARING:2", "", "", "Radians", SIMCONNECT_DATATYPE.INT32));
-            list.Add(new ObjectManager(segIndex++, "COM ACTIVE BEARING:3", "", "", "Radians", SIMCONNECT_DATATYPE.INT32));
-            list.Add(new ObjectManager(segIndex++, "COM ACTIVE BEARING:4", "", "", "Radians", SIMCONNECT_DATATYPE.INT32));
-            list.Add(new ObjectManager(segIndex++, "COM ACTIVE BEARING:5", "", "", "Radians", SIMCONNECT_DATATYPE.INT32));
+            list.Add(new ObjectManager(segIndex++, "COM ACTIVE BEARING:1", "", "", "Radians", SIMCONNECT_DATATYPE.FLOAT64));
+            list.Add(new ObjectManager(segIndex++, "COM ACTIVE BEARING:2", "", "", "Radians", SIMCONNECT_DATATYPE.FLOAT64));
+            list.Add(new ObjectManager(segIndex++, "COM ACTIVE BEARING:3", "", "", "Radians", SIMCONNECT_DATATYPE.FLOAT64));
+            list.Add(new ObjectManager(segIndex++, "COM ACTIVE BEARING:4", "", "", "Radians", SIMCONNECT_DATATYPE.FLOAT64));
+            list.Add(new ObjectManager(segIndex++, "COM ACTIVE BEARING:5", "", "", "Radians", SIMCONNECT_DATATYPE.FLOAT64));
             list.Add(new ObjectManager(segIndex++, "COM ACTIVE DISTANCE:1", "", "", "Miles", SIMCONNECT_DATATYPE.INT32));
             list.Add(new ObjectManager(segIndex++, "COM ACTIVE DISTANCE:2", "", "", "Miles", SIMCONNECT_DATATYPE.INT32));
             list.Add(new ObjectManager(segIndex++, "COM ACTIVE DISTANCE:3", "", "", "Miles", SIMCONNECT_DATATYPE.INT32));
@@ -575,11 +575,11 @@ namespace WelroVio
             list.Add(new ObjectManager(segIndex++, "PILOT TRANSMITTER TYPE", "", "", "Enum", SIMCONNECT_DATATYPE.INT32));
             list.Add(new ObjectManager(segIndex++, "PLANE ALT ABOVE GROUND MINUS CG", "sim/flightmodel/position/y_agl", "", "Feet", SIMCONNECT_DATATYPE.INT32));
             list.Add(new ObjectManager(segIndex++, "PLANE ALTITUDE", "sim/flightmodel/position/elevation", "", "Feet", SIMCONNECT_DATATYPE.INT32));
-            list.Add(new ObjectManager(segIndex++, "PLANE BANK DEGREES", "sim/flightmodel/position/phi", "", "Radians", SIMCONNECT_DATATYPE.INT32));
-            list.Add(new ObjectManager(segIndex++, "PLANE HEADING DEGREES TRUE", "sim/flightmodel/position/psi", "", "Radians", SIMCONNECT_DATATYPE.INT32));
+            list.Add(new ObjectManager(segIndex++, "PLANE BANK DEGREES", "sim/flightmodel/position/phi", "", "Radians", SIMCONNECT_DATATYPE.FLOAT64));
+            list.Add(new ObjectManager(segIndex++, "PLANE HEADING DEGREES TRUE", "sim/flightmodel/position/psi", "", "Radians", SIMCONNECT_DATATYPE.FLOAT64));
             list.Add(new ObjectManager(segIndex++, "PLANE LATITUDE", "sim/flightmodel/position/latitude", "", "degrees", SIMCONNECT_DATATYPE.FLOAT64));
             list.Add(new ObjectManager(segIndex++, "PLANE LONGITUDE", "sim/flightmodel/position/longitude", "", "degrees", SIMCONNECT_DATATYPE.FLOAT64));
-            list.Add(new ObjectManager(segIndex++, "PLANE PITCH DEGREES", "sim/flightmodel/position/theta", "", "Radians", SIMCONNECT_DATATYPE.INT32));
+            list.Add(new ObjectManager(segIndex++, "PLANE PITCH DEGREES", "sim/flightmodel/position/theta", "", "Radians", SIMCONNECT_DATATYPE.FLOAT64));
             list.Add(new ObjectManager(segIndex++, "SEA LEVEL PRESSURE", "", "", "Millibars", SIMCONNECT_DATATYPE.INT32));
             list.Add(new ObjectManager(segIndex++, "SIM ON GROUND", "sim/flightmodel/failures/onground_any", "", "Bool", SIMCONNECT_DATATYPE.INT32));
             list.Add(new ObjectManager(segIndex++, "STANDARD ATM TEMPERATURE", "", "", "Rankine", SIMCONNECT_DATATYPE.INT32));
