@@ -44,9 +44,10 @@ namespace WelroVio.Tests
         {
             TestEnv.Init();
             DataStorage data = new DataStorage();
-            Assert.Equal("Skyhawk-Alpha-Zulu", data.AutoCallsign(3, "N123AZ", "Skyhawk"));
+            Assert.Equal("Skyhawk-Three-Alpha-Zulu", data.AutoCallsign(3, "N123AZ", "Skyhawk"));
+            Assert.Equal("Skyhawk-Alpha-Zulu", data.AutoCallsign(2, "N123AZ", "Skyhawk"));
             // Separators are dropped after the length check, and letters are upper-cased.
-            Assert.Equal("Baron-Three-Alpha-Zulu", data.AutoCallsign(4, "n-3az", "Baron"));
+            Assert.Equal("Baron-Three-Alpha-Zulu", data.AutoCallsign(3, "n-3az", "Baron"));
             Assert.Equal("", data.AutoCallsign(3, "N-123AZ", "Skyhawk"));
         }
 

@@ -534,15 +534,15 @@ namespace WelroVio
             sTailNumber = new string(sTailNumber.Where(c => char.IsLetterOrDigit(c)).ToArray());
             sTailNumber = sTailNumber.ToUpper();
 
-            // Only characters at positions greater than Length - len are spoken, which is the last
-            // len - 1 characters. Example: len 3, "N123AZ" and "Skyhawk" give an index of 3, speak
-            // positions 4 and 5, and return "Skyhawk-Alpha-Zulu". A len larger than the length
+            // Only characters at positions from Length - len on are spoken, which is the last len
+            // characters. Example: len 3, "N123AZ" and "Skyhawk" give an index of 3, speak
+            // positions 3 to 5, and return "Skyhawk-Three-Alpha-Zulu". A len larger than the length
             // speaks every character.
             int iIndex = sTailNumber.Length - len;
             int i = 0;
             foreach (char cDigit in sTailNumber)
             {
-                if (i > iIndex) sPhrase += GetDigitString(cDigit);
+                if (i >= iIndex) sPhrase += GetDigitString(cDigit);
                 i++;
             }
 
