@@ -225,6 +225,8 @@ namespace WelroVio
             EMail = enc.DecryptFromString(GetSegment("GUID_1", EMail));
             Password = enc.DecryptFromString(GetSegment("GUID_2", Password));
             LogLevel = GetSegment_Int("LOGLEVEL", LogLevel);
+            GetSegment("DATE_TIME", DateTime);      // read only to add the tag; UpdManager sets the value
+            GetSegment("VERSION", Version);
             Simulator = GetSegment("SIMULATOR", Simulator);
             LanguageID = GetSegment("LANGUAGE_ID", LanguageID);
             Language = GetSegment("LANGUAGE", Language);
