@@ -99,6 +99,7 @@ namespace WelroVio
         private string m_sIntercom = "OFF";
         private string m_sIntercomText = "";
         private bool m_bMaster = false;
+        private bool m_bReadFailed = false;                             // config.ini was not read to its end
 
         
         //* *******************************
@@ -166,6 +167,7 @@ namespace WelroVio
         public void SaveUserSettings()
         {
             if (!HasAccount()) return;     // Save logger must have email prior to any logging of error
+            if (m_bReadFailed) return;     // keeps the stored settings a failed read did not load
 
             Encryption enc = new Encryption();
             Properties.Settings settings = new Properties.Settings();
@@ -351,7 +353,7 @@ namespace WelroVio
             if (File.Exists(path))
             {
                 // A read failure is swallowed. The lines parsed before it are returned, and every
-                // other setting loads as its default.
+                // other setting loads as its default; SaveUserSettings then leaves the file alone.
                 try
                 {
                     using (StreamReader sr = new StreamReader(path))
@@ -373,6 +375,7 @@ namespace WelroVio
                 }
                 catch (Exception)
                 {
+                    m_bReadFailed = true;
                 }
             }
 
