@@ -393,7 +393,7 @@ namespace WelroVio
                     File.Create(path).Close();
 
                 // StreamWriter truncates the file, so each save rewrites the whole file from the
-                // list in memory. Write errors are swallowed and are not logged.
+                // list in memory. Write errors are logged and not passed on.
                 using (StreamWriter sw = new StreamWriter(path))
                 {
                     foreach (DataSegment ds in m_DataMasterList)
@@ -405,8 +405,9 @@ namespace WelroVio
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                m_Logger.Report(RPT.ERROR, RPT.EXCEPTION, "SaveDataListing Failure .. " + ex.Message);
             }
         }
 
