@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace WelroVio.Tests
@@ -49,6 +50,22 @@ namespace WelroVio.Tests
             // Separators are dropped after the length check, and letters are upper-cased.
             Assert.Equal("Baron-Three-Alpha-Zulu", data.AutoCallsign(3, "n-3az", "Baron"));
             Assert.Equal("", data.AutoCallsign(3, "N-123AZ", "Skyhawk"));
+        }
+
+        [Fact]
+        public void MasterLogKeepsEveryLineOfReportsMadeAtOnce()
+        {
+            TestEnv.Init();
+            DataStorage data = new DataStorage();
+            data.MasterLog.IsMaster = true;
+            string tag = System.Guid.NewGuid().ToString("N");
+            for (int i = 0; i < 20; i++) data.MasterLog.Report(RPT.ERROR, RPT.INFO, tag);
+            string path = data.GetFilePath("debug.log");
+            Assert.True(TestEnv.WaitFor(() =>
+            {
+                using (StreamReader r = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    return Regex.Matches(r.ReadToEnd(), tag).Count == 20;
+            }));
         }
 
         [Fact]

@@ -111,6 +111,7 @@ namespace WelroVio
         private string m_sFilePath = "";
         private string m_logFile = "debug.log";
         private string m_oldFile = "debug_old.log";
+        private object m_fileLock = new object();      // report threads write the file one at a time
 
         bool m_bDebug = false;
         int m_iMaxLogFileSize = 250000;
@@ -235,6 +236,7 @@ namespace WelroVio
             string logfilepath = m_sFilePath + "\\" + m_logFile;
             try
             {
+                lock (m_fileLock)
                 using (StreamWriter logFile = File.AppendText(logfilepath))
                 {                    
                     string message = string.Format("{0:G}: {1}", DateTime.Now, logStatement);
