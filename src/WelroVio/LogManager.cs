@@ -261,7 +261,7 @@ namespace WelroVio
             if (logInfo.Length > m_iMaxLogFileSize)
             {
                 File.Delete(oldfilepath);
-                File.Create(logfilepath).Close();
+                File.Move(logfilepath, oldfilepath);
             }
         }
         public void Reset(int loglevel)
