@@ -138,7 +138,7 @@ namespace WelroVio
                     m_sSpeaker = "ON";
                     string objSpeaker_name = sSpkrName.Replace("X", iComRadio.ToString());
                     ObjectManager obj_Speaker = m_Sim.GetSegmentByName(objSpeaker_name);
-                    log_Speakcer = obj_Speaker.ToString();
+                    log_Speakcer = obj_Speaker?.ToString();
                     if (obj_Speaker?.Data == "0")
                     {
                         m_sSpeaker = "OFF";
@@ -148,7 +148,7 @@ namespace WelroVio
                     m_bSelected = true;
                     string objTransmit_name = sSelected.Replace("X", iComRadio.ToString());
                     ObjectManager obj_Transmit = m_Sim.GetSegmentByName(objTransmit_name);
-                    log_Transmit = obj_Transmit.ToString();
+                    log_Transmit = obj_Transmit?.ToString();
                     if (obj_Transmit?.Data == "0")
                     {
                         m_bSelected = false;
