@@ -232,7 +232,9 @@ namespace WelroVio
             // this control whether the thread should restart
             if (m_bScanState == false)
             {
-                // m_bScanState becomes true only once Scanner runs, not here.
+                // m_bScanState becomes true here, before Scanner runs, so a second start or a stop
+                // request made before the thread runs is seen by it.
+                m_bScanState = true;
                 m_ScanThread = new Thread(Scanner);
                 m_ScanThread.Name = m_GUID.ToString();
                 m_ScanThread.IsBackground = true;                 // ends with the program
@@ -246,8 +248,6 @@ namespace WelroVio
         {
             int max = 0;
             int delay = 50;
-
-            m_bScanState = true;
 
             if (ScanStarted != null) ScanStarted(m_GUID.ToString());
 
