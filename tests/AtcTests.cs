@@ -74,6 +74,8 @@ namespace WelroVio.Tests
             public readonly ManualResetEventSlim Arrived = new ManualResetEventSlim();
             public readonly ManualResetEventSlim Release = new ManualResetEventSlim();
             public readonly string Url = "http://127.0.0.1:" + FreePort();
+            /// <summary>When set, the reply body sent instead of the stand-in's.</summary>
+            public string Body;
             private readonly HttpListener m_listener = new HttpListener();
 
             public Gate(Rig rig)
@@ -90,7 +92,7 @@ namespace WelroVio.Tests
                             string body = new StreamReader(c.Request.InputStream).ReadToEnd();
                             Arrived.Set();
                             Release.Wait();
-                            byte[] reply = Encoding.UTF8.GetBytes(rig.Host.Reply(body, rig.Url));
+                            byte[] reply = Encoding.UTF8.GetBytes(Body ?? rig.Host.Reply(body, rig.Url));
                             c.Response.OutputStream.Write(reply, 0, reply.Length);
                             c.Response.Close();
                         }
@@ -239,6 +241,21 @@ namespace WelroVio.Tests
             }
         }
 
+        [Fact]
+        public void EmptyReplyIsTakenAsEmptyNotAsAJsonError()
+        {
+            using (Rig rig = new Rig())
+            using (Gate gate = new Gate(rig) { Body = "" })
+            {
+                rig.Form.m_dataManager.ATC_ServerURL = gate.Url;
+                gate.Release.Set();
+                ATCServer atc = new ATCServer(rig.Form, 2, "119.900");
+                atc.SendRequest(MainForm.SRC_TYPE.radio, "radio check", "");
+                Assert.True(gate.Arrived.IsSet);
+                Assert.Equal(0, atc.ErrorFlag);
+            }
+        }
+
         private static ReplyManager Reply(string response)
         {
             TestEnv.Init();
@@ -262,6 +279,13 @@ namespace WelroVio.Tests
         }
 
         [Fact]
+        public void AtisReplyHasTextAndPhoneticAndNoUrl()
+        {
+            Assert.True(Reply("\"reply_text\": \"KSEA information Alpha\", \"reply_phonetic\": \"Seattle information alpha\"").IsATIS());
+            Assert.False(Reply("\"reply_url\": \"u\", \"reply_text\": \"t\", \"reply_phonetic\": \"p\"").IsATIS());
+        }
+
+        [Fact]
         public void PingRateComesAloneOrWithALogLevel()
         {
             int level;
@@ -276,6 +300,16 @@ namespace WelroVio.Tests
             ReplyManager dump = Reply("\"atis_dump\": {\"KSEA\": {\"atis_frequency\": [\"118.000\"]}, \"KBFI\": {}}");
             Assert.Equal(new[] { "KBFI", "KSEA" }, dump.ATIS_JSON.Keys.OrderBy(k => k).ToArray());
             Assert.Null(Reply("\"atis_dump\": [{\"KSEA\": {}}]").ATIS_JSON);
+        }
+
+        [Fact]
+        public void AtisDumpEntryWithANumberLeavesTheOtherBroadcastsFound()
+        {
+            ReplyManager dump = Reply("\"atis_dump\": {\"KSEA\": {\"atis_distance\": 3}, \"KBFI\": {\"atis_frequency\": [\"127.750\"]}}");
+            DataStorage data = new DataStorage();
+            ATISManager atis = new ATISManager(data, data.MasterLog);
+            atis.Load(dump.ATIS_JSON);
+            Assert.Equal("KBFI", atis.Search("127.750")?.Name);
         }
     }
 }

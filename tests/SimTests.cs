@@ -12,7 +12,7 @@ namespace WelroVio.Tests
     /// </summary>
     public class SimTests
     {
-        private const string User = "COM ACTIVE FREQUENCY:1=124.850\nATC ID=N172SP\nPLANE LATITUDE=47.4582\nPLANE LONGITUDE=8.5555\n";
+        private const string User = "COM ACTIVE FREQUENCY:1=124.850\nATC ID=N172SP\nPLANE LATITUDE=47.4582\nPLANE LONGITUDE=8.5555\nPLANE HEADING DEGREES TRUE=1.5708\n";
 
         private static string AI(int id, string tail, double lat, int agl)
         {
@@ -62,8 +62,23 @@ namespace WelroVio.Tests
             Assert.Equal("N172SP", Data(entries, "ATC ID"));
             Assert.Equal("47.4582", Data(entries, "PLANE LATITUDE"));
             Assert.Equal("124.85", Data(entries, "COM ACTIVE FREQUENCY:1"));
+            Assert.Equal("1.5708", Data(entries, "PLANE HEADING DEGREES TRUE"));
             // GetJason hands each pass's traffic on once.
             Assert.Null(Data(Entries(sim), "+0001_ATC ID"));
+        }
+
+        [Fact]
+        public void J8_EachAircraftKeepsItsOwnDataWhenEntryNumbersShift()
+        {
+            SimManager sim = Start(User + AI(101, "HBJVA", 47.46, 4) + AI(102, "DLH4", 47.5, 3000), 4);
+            // Before the next request: HBJVA leaves the radius, N3 comes in ahead of DLH4, which moves.
+            File.WriteAllText(TestEnv.File("simulator.txt"), User + AI(103, "N3", 47.47, 4) + AI(101, "HBJVA", 48.5, 4) + AI(102, "DLH4", 47.49, 3000));
+            Poll(sim, 4);
+            JToken[] entries = Entries(sim);
+            Assert.Equal("HBJVA", Data(entries, "+0001_ATC ID"));
+            Assert.Equal("DLH4", Data(entries, "+0002_ATC ID"));
+            Assert.Equal("47.49", Data(entries, "+0002_PLANE LATITUDE"));
+            Assert.Equal("N3", Data(entries, "+0003_ATC ID"));
         }
 
         [Fact]

@@ -99,6 +99,7 @@ namespace WelroVio
         private string m_sIntercom = "OFF";
         private string m_sIntercomText = "";
         private bool m_bMaster = false;
+        private bool m_bReadFailed = false;                             // config.ini was not read to its end
 
         
         //* *******************************
@@ -166,6 +167,7 @@ namespace WelroVio
         public void SaveUserSettings()
         {
             if (!HasAccount()) return;     // Save logger must have email prior to any logging of error
+            if (m_bReadFailed) return;     // keeps the stored settings a failed read did not load
 
             Encryption enc = new Encryption();
             Properties.Settings settings = new Properties.Settings();
@@ -225,6 +227,8 @@ namespace WelroVio
             EMail = enc.DecryptFromString(GetSegment("GUID_1", EMail));
             Password = enc.DecryptFromString(GetSegment("GUID_2", Password));
             LogLevel = GetSegment_Int("LOGLEVEL", LogLevel);
+            GetSegment("DATE_TIME", DateTime);      // read only to add the tag; UpdManager sets the value
+            GetSegment("VERSION", Version);
             Simulator = GetSegment("SIMULATOR", Simulator);
             LanguageID = GetSegment("LANGUAGE_ID", LanguageID);
             Language = GetSegment("LANGUAGE", Language);
@@ -349,7 +353,7 @@ namespace WelroVio
             if (File.Exists(path))
             {
                 // A read failure is swallowed. The lines parsed before it are returned, and every
-                // other setting loads as its default.
+                // other setting loads as its default; SaveUserSettings then leaves the file alone.
                 try
                 {
                     using (StreamReader sr = new StreamReader(path))
@@ -371,6 +375,7 @@ namespace WelroVio
                 }
                 catch (Exception)
                 {
+                    m_bReadFailed = true;
                 }
             }
 
@@ -388,7 +393,7 @@ namespace WelroVio
                     File.Create(path).Close();
 
                 // StreamWriter truncates the file, so each save rewrites the whole file from the
-                // list in memory. Write errors are swallowed and are not logged.
+                // list in memory. Write errors are logged and not passed on.
                 using (StreamWriter sw = new StreamWriter(path))
                 {
                     foreach (DataSegment ds in m_DataMasterList)
@@ -400,8 +405,9 @@ namespace WelroVio
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                m_Logger.Report(RPT.ERROR, RPT.EXCEPTION, "SaveDataListing Failure .. " + ex.Message);
             }
         }
 
@@ -534,15 +540,15 @@ namespace WelroVio
             sTailNumber = new string(sTailNumber.Where(c => char.IsLetterOrDigit(c)).ToArray());
             sTailNumber = sTailNumber.ToUpper();
 
-            // Only characters at positions greater than Length - len are spoken, which is the last
-            // len - 1 characters. Example: len 3, "N123AZ" and "Skyhawk" give an index of 3, speak
-            // positions 4 and 5, and return "Skyhawk-Alpha-Zulu". A len larger than the length
+            // Only characters at positions from Length - len on are spoken, which is the last len
+            // characters. Example: len 3, "N123AZ" and "Skyhawk" give an index of 3, speak
+            // positions 3 to 5, and return "Skyhawk-Three-Alpha-Zulu". A len larger than the length
             // speaks every character.
             int iIndex = sTailNumber.Length - len;
             int i = 0;
             foreach (char cDigit in sTailNumber)
             {
-                if (i > iIndex) sPhrase += GetDigitString(cDigit);
+                if (i >= iIndex) sPhrase += GetDigitString(cDigit);
                 i++;
             }
 
