@@ -46,8 +46,9 @@ namespace WelroVio
         private string GetSerialNumber ()       // ONLY FOR DEVELOPER
         {
             string sAddr = "";
-            var searcher = new System.Management.ManagementObjectSearcher("SELECT SerialNumber FROM Win32_BaseBoard");
-            foreach (var obj in searcher.Get())
+            using (var searcher = new System.Management.ManagementObjectSearcher("SELECT SerialNumber FROM Win32_BaseBoard"))
+            using (var results = searcher.Get())
+            foreach (var obj in results)
             {
                 sAddr = obj["SerialNumber"]?.ToString();
             }

@@ -12,7 +12,7 @@ namespace System.Management
     /// Runs a WMI query; every query is answered as the Win32_BaseBoard one, the only one the
     /// program makes.
     /// </summary>
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private const string m_sBoardSerialPath = "/sys/class/dmi/id/board_serial";
 
@@ -20,9 +20,9 @@ namespace System.Management
         {
         }
 
-        public IEnumerable<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
-            List<ManagementObject> rows = new List<ManagementObject>();
+            ManagementObjectCollection rows = new ManagementObjectCollection();
             string serial = "";
             try
             {
@@ -33,6 +33,22 @@ namespace System.Management
             }
             if (serial.Length > 0) rows.Add(new ManagementObject("SerialNumber", serial));
             return rows;
+        }
+
+        /// <summary>Holds nothing to release.</summary>
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>
+    /// The rows of a query.
+    /// </summary>
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        /// <summary>Holds nothing to release.</summary>
+        public void Dispose()
+        {
         }
     }
 
