@@ -164,6 +164,72 @@ namespace WelroVio.Tests
             }
         }
 
+        /// <summary>The broadcasts of KSEA on 118.000 and KBFI on 127.750, 3 NM away.</summary>
+        private static void LoadBroadcasts(MainForm form)
+        {
+            string json = "{\"KSEA\":{\"atis_text\":\"KSEA information Alpha\",\"atis_phonetic\":\"Seattle information alpha\",\"atis_distance\":\"3\",\"atis_frequency\":[\"118.000\"]}," +
+                "\"KBFI\":{\"atis_text\":\"KBFI information Bravo\",\"atis_phonetic\":\"Boeing bravo\",\"atis_distance\":\"3\",\"atis_frequency\":[\"127.750\"]}}";
+            form.m_ATISManager.Load(System.Text.Json.JsonSerializer.Deserialize<System.Collections.Generic.Dictionary<string, System.Text.Json.JsonElement>>(json));
+        }
+
+        [Fact]
+        public void AtisRetunedBetweenPassesGoesOnWithTheNewBroadcastOnly()
+        {
+            using (MainForm form = Start("COM ACTIVE FREQUENCY:1=119.900;COM ACTIVE FREQUENCY:2=118.000"))
+            {
+                LoadBroadcasts(form);
+                string[] before = Speaker();
+                Ticks(form, 10);
+
+                // Retuned once a pass has ended, before the next: the pass that stops the first
+                // broadcast and the one that starts the second come one right after the other.
+                Assert.True(TestEnv.WaitFor(() => Speaker().Except(before).Any(f => Wav(f).Rate == 22050 && Wav(f).Seconds >= 0)));
+                Fly("COM ACTIVE FREQUENCY:1=119.900;COM ACTIVE FREQUENCY:2=127.750");
+                Ticks(form, 20);
+                Assert.Equal("127.750", form.m_soundManager.ATIS_Frequency);
+
+                // Each speech pass since is the new broadcast's, as long as its first.
+                before = Speaker();
+                Func<double[]> passes = () => Speaker().Except(before).Select(Wav).Where(w => w.Rate == 22050 && w.Seconds >= 0).Select(w => w.Seconds).ToArray();
+                Assert.True(TestEnv.WaitFor(() => passes().Length >= 2, 20));
+                Assert.All(passes(), p => Assert.Equal(passes()[0], p, 2));
+
+                // Once it stops, every pass has let go of its static file.
+                Fly("COM ACTIVE FREQUENCY:1=119.900;COM ACTIVE FREQUENCY:2=121.300");
+                Ticks(form, 10);
+                Assert.True(Quiet());
+                File.Open(Path.Combine(TestEnv.File("Resources"), "Audio", "static_1.mp3"), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+            }
+        }
+
+        [Fact]
+        public void AtisOnTheKeyedRadioRetunedWhileMutedEndsAndTheNextIsHeard()
+        {
+            using (MainForm form = Start("COM ACTIVE FREQUENCY:1=118.000;COM ACTIVE FREQUENCY:2=121.300"))
+            {
+                LoadBroadcasts(form);
+                string[] before = Speaker();
+                Ticks(form, 10);
+                Assert.True(AtisSpeaking(before));
+
+                // Keyed on COM1, the broadcast there is muted; retuned while keyed, it ends.
+                form.RadioPTT(true);
+                Fly("COM ACTIVE FREQUENCY:1=119.900;COM ACTIVE FREQUENCY:2=121.300");
+                Ticks(form, 10);
+                Assert.False(form.m_soundManager.IsATISPlaying(out _));
+                form.RadioPTT(false);
+                Assert.True(Quiet());
+
+                // Tuned back after the release, the broadcast is heard again.
+                Fly("COM ACTIVE FREQUENCY:1=118.000;COM ACTIVE FREQUENCY:2=121.300");
+                Ticks(form, 10);
+                Assert.True(AtisSpeaking(before = Speaker()));
+                Fly("COM ACTIVE FREQUENCY:1=119.900;COM ACTIVE FREQUENCY:2=121.300");
+                Ticks(form, 10);
+                Assert.True(Quiet());
+            }
+        }
+
         [Fact]
         public void RadioAudioStopsWhenItsSpeakerGoesOffOrItIsRetuned()
         {

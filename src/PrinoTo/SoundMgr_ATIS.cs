@@ -29,6 +29,9 @@ namespace PrinoTo
         private bool m_IsATIS_Playing = false;
         public bool IsPlaying { get { return (m_IsATIS_Playing); } }
 
+        // The broadcast's own thread; an older one ends when a newer broadcast replaces it.
+        private Thread m_atisThread = null;
+
 
 
         // Current Assigned ATIS Text
@@ -190,7 +193,7 @@ namespace PrinoTo
 
         /// <summary>
         /// Clearing the flag ends the replay loop after the current pass and breaks the playback
-        /// wait loop within one 25 ms tick.
+        /// wait loop within one 25 ms tick, a muted one too: the mute ends with the broadcast.
         /// </summary>
         public override void StopAudio(int iCom)
 
@@ -199,6 +202,8 @@ namespace PrinoTo
 
 
             m_IsATIS_Playing = false;
+
+            m_bMute = false;
 
 
 
@@ -310,6 +315,8 @@ namespace PrinoTo
 
                 playback_atring.IsBackground = true;
 
+                m_atisThread = playback_atring;
+
                 playback_atring.Start(m_atisText);
 
 
@@ -325,7 +332,7 @@ namespace PrinoTo
 
         /// <summary>
         /// Plays a partial first pass, then the full text repeatedly with a one-second gap for as
-        /// long as the playing flag stays set.
+        /// long as the playing flag stays set and this thread is the broadcast's.
         /// </summary>
         private void PlayATIS_Thread(object argument)
 
@@ -372,13 +379,16 @@ namespace PrinoTo
 
 
 
-            while (m_IsATIS_Playing)
+            while (m_IsATIS_Playing && (m_atisThread == Thread.CurrentThread))
 
             {
 
                 Thread.Sleep(1000);
 
 
+
+                // Stopped or replaced during the gap: no further pass starts.
+                if (!m_IsATIS_Playing || (m_atisThread != Thread.CurrentThread)) break;
 
                 MainATIS_AUDIO(speakText);
 
@@ -403,7 +413,7 @@ namespace PrinoTo
 
 
 
-            SpeechSynthesizer synthesizer = new SpeechSynthesizer();
+            using SpeechSynthesizer synthesizer = new SpeechSynthesizer();
 
             // Frequency is read here, so PlayAudio must assign it before starting the thread.
             if (!SelectVoiceByGender(synthesizer, Frequency))
@@ -429,7 +439,7 @@ namespace PrinoTo
 
 
 
-            AudioFileReader staticFileReader = new AudioFileReader(staticFile);
+            using AudioFileReader staticFileReader = new AudioFileReader(staticFile);
 
             LoopStream loopingStaticStream = new LoopStream(staticFileReader);
 
@@ -453,6 +463,8 @@ namespace PrinoTo
 
                 Logger.Report(1, logATIS, "ATIS - MainATIS_AUDIO: EXCEPTION: " + ex.Message);
 
+                waveOutBackground.Dispose();
+
                 return;
 
 
@@ -463,6 +475,8 @@ namespace PrinoTo
 
             // Stream the speech synthesizer's speech output
 
+            using (waveOutBackground)
+            using (waveOutSpeech)
             using (var stream = new MemoryStream())
 
             {
@@ -505,9 +519,10 @@ namespace PrinoTo
 
 
 
-                        // The loop exits when StopAudio clears the flag or the speech finishes.
-                        // Mute pauses both streams until MuteAudio clears it.
-                        while (m_IsATIS_Playing && (waveOutSpeech.PlaybackState == PlaybackState.Playing))
+                        // The loop exits when StopAudio clears the flag, a newer broadcast takes
+                        // over or the speech finishes. Mute pauses both streams until MuteAudio
+                        // or StopAudio clears it.
+                        while (m_IsATIS_Playing && (m_atisThread == Thread.CurrentThread) && (waveOutSpeech.PlaybackState == PlaybackState.Playing))
 
                         {
 
@@ -542,6 +557,13 @@ namespace PrinoTo
                             System.Threading.Thread.Sleep(25);
 
                         }
+
+
+
+                        // A stopped broadcast ends here, before its reader and stream close.
+                        waveOutSpeech.Stop();
+
+                        waveOutBackground.Stop();
 
 
 

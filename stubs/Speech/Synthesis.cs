@@ -41,7 +41,7 @@ namespace System.Speech.Synthesis
     }
 
     /// <summary>Speaks text with espeak-ng into the WAV stream set by SetOutputToWaveStream.</summary>
-    public class SpeechSynthesizer
+    public class SpeechSynthesizer : IDisposable
     {
         private static readonly VoiceInfo[] m_voices =
         {
@@ -106,6 +106,11 @@ namespace System.Speech.Synthesis
             {
                 File.Delete(wavFile);
             }
+        }
+
+        /// <summary>Holds nothing to release: each Speak runs espeak-ng to its end.</summary>
+        public void Dispose()
+        {
         }
     }
 }
