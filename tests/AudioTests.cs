@@ -142,6 +142,28 @@ namespace WelroVio.Tests
             }
         }
 
+        // J4: a radio stopped again and again while its worker drops the cancelled items: the
+        // queue never changes under the stop, and the worker empties it.
+        [Fact]
+        public void UrlAudio_StoppedWhileTheWorkerDropsCancelledItems()
+        {
+            using (AudioServer server = new AudioServer())
+            {
+                string chatter = server.Add("chatter.wav", 8000, 0.5);
+                TestEnv.Init();
+                DataStorage data = new DataStorage();
+                // COM1's player, as SoundManager makes it.
+                PrinoTo.SoundMgr_URL radio = new PrinoTo.SoundMgr_URL(1, data, data.MasterLog);
+                for (int i = 0; i < 8; i++) radio.PlayAudio(1, "121.500", chatter, "chatter: N123AB ready to taxi");
+                // Stopped over and over, with no pause, until the worker has dropped them all.
+                Wait(() =>
+                {
+                    for (int i = 0; i < 100000 && radio.IsURLAudioPlaying(); i++) radio.StopAudio(1);
+                    return !radio.IsURLAudioPlaying();
+                });
+            }
+        }
+
         // ---- helpers ----------------------------------------------------------------------
 
         private static string Speaker { get { return TestEnv.File("speaker"); } }

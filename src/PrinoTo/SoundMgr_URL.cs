@@ -39,6 +39,8 @@ namespace PrinoTo
         public int     m_urlPlayQueue = 0;
         private int    m_urlObjectID = 0;
 
+        // Callers add to and walk the queue while the worker thread reads and removes its head:
+        // those touches hold its lock.
         private List<QueueObject> m_soundQueue = null;
 
         // Playback Timeout
@@ -104,6 +106,7 @@ namespace PrinoTo
 
 
 
+                lock (m_soundQueue)
                 foreach (QueueObject item in m_soundQueue)
 
                 {
@@ -178,6 +181,7 @@ namespace PrinoTo
 
                 Logger.Report(3, logCat, $"COM{m_iAssignedRadio}:{Frequency} Sound Queue .. Chatter Cleared");
 
+                lock (m_soundQueue)
                 foreach(QueueObject item in m_soundQueue)
 
                 {
@@ -337,7 +341,7 @@ namespace PrinoTo
 
                     // Place Into Queue....
 
-                    m_soundQueue.Add(singleObject);
+                    lock (m_soundQueue) m_soundQueue.Add(singleObject);
 
 
                 } // End of NU
@@ -384,7 +388,7 @@ namespace PrinoTo
                     // Audio in Queue
 
 
-                    playingItem = m_soundQueue[0];
+                    lock (m_soundQueue) playingItem = m_soundQueue[0];
 
 
 
@@ -418,7 +422,7 @@ namespace PrinoTo
 
 
                     // The head is removed whether it played or was cancelled.
-                    m_soundQueue?.RemoveAt(0);
+                    lock (m_soundQueue) m_soundQueue?.RemoveAt(0);
 
                     Logger.Report(3, logCat, $"COM{m_iAssignedRadio} Queue Holding {m_soundQueue.Count}");
 
