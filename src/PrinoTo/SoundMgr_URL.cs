@@ -46,15 +46,6 @@ namespace PrinoTo
         // Playback Timeout
         private long    m_lTimeOut      = 3000;
 
-        // Format
-        private int m_sampleRate = 44100;
-        /// <summary>
-        /// Used only to estimate how far to skip after a pause. At 8 bits the skip is one byte per
-        /// sample.
-        /// </summary>
-        private int m_bitDepth = 8;
-        private int m_channels = 1;
-
         // Assigned Radio Managed
         private int  m_iAssignedRadio = 0;
 
@@ -667,7 +658,9 @@ namespace PrinoTo
 
             // Calculate the discrepancy in samples
 
-            long discrepancySamples = (long)(m_sampleRate * m_channels * (m_bitDepth / 8) * pauseDuration);
+            long discrepancySamples = (long)(audioReader.WaveFormat.AverageBytesPerSecond * pauseDuration);
+
+            discrepancySamples -= discrepancySamples % audioReader.WaveFormat.BlockAlign;   // whole sample frames
 
 
 
