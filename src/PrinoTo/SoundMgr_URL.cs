@@ -39,19 +39,12 @@ namespace PrinoTo
         public int     m_urlPlayQueue = 0;
         private int    m_urlObjectID = 0;
 
+        // Callers add to and walk the queue while the worker thread reads and removes its head:
+        // those touches hold its lock.
         private List<QueueObject> m_soundQueue = null;
 
         // Playback Timeout
         private long    m_lTimeOut      = 3000;
-
-        // Format
-        private int m_sampleRate = 44100;
-        /// <summary>
-        /// Used only to estimate how far to skip after a pause. At 8 bits the skip is one byte per
-        /// sample.
-        /// </summary>
-        private int m_bitDepth = 8;
-        private int m_channels = 1;
 
         // Assigned Radio Managed
         private int  m_iAssignedRadio = 0;
@@ -104,6 +97,7 @@ namespace PrinoTo
 
 
 
+                lock (m_soundQueue)
                 foreach (QueueObject item in m_soundQueue)
 
                 {
@@ -178,6 +172,7 @@ namespace PrinoTo
 
                 Logger.Report(3, logCat, $"COM{m_iAssignedRadio}:{Frequency} Sound Queue .. Chatter Cleared");
 
+                lock (m_soundQueue)
                 foreach(QueueObject item in m_soundQueue)
 
                 {
@@ -337,7 +332,7 @@ namespace PrinoTo
 
                     // Place Into Queue....
 
-                    m_soundQueue.Add(singleObject);
+                    lock (m_soundQueue) m_soundQueue.Add(singleObject);
 
 
                 } // End of NU
@@ -384,7 +379,7 @@ namespace PrinoTo
                     // Audio in Queue
 
 
-                    playingItem = m_soundQueue[0];
+                    lock (m_soundQueue) playingItem = m_soundQueue[0];
 
 
 
@@ -418,7 +413,7 @@ namespace PrinoTo
 
 
                     // The head is removed whether it played or was cancelled.
-                    m_soundQueue?.RemoveAt(0);
+                    lock (m_soundQueue) m_soundQueue?.RemoveAt(0);
 
                     Logger.Report(3, logCat, $"COM{m_iAssignedRadio} Queue Holding {m_soundQueue.Count}");
 
@@ -663,7 +658,9 @@ namespace PrinoTo
 
             // Calculate the discrepancy in samples
 
-            long discrepancySamples = (long)(m_sampleRate * m_channels * (m_bitDepth / 8) * pauseDuration);
+            long discrepancySamples = (long)(audioReader.WaveFormat.AverageBytesPerSecond * pauseDuration);
+
+            discrepancySamples -= discrepancySamples % audioReader.WaveFormat.BlockAlign;   // whole sample frames
 
 
 

@@ -108,7 +108,7 @@ namespace System.Speech.Synthesis
             }
         }
 
-        /// <summary>Holds no native resources here: nothing to release.</summary>
+        /// <summary>Holds nothing to release: each Speak runs espeak-ng to its end.</summary>
         public void Dispose()
         {
         }
