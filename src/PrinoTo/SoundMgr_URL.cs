@@ -46,6 +46,15 @@ namespace PrinoTo
         // Playback Timeout
         private long    m_lTimeOut      = 3000;
 
+        // Format
+        private int m_sampleRate = 44100;
+        /// <summary>
+        /// Used only to estimate how far to skip after a pause. MuteAudio takes them from the
+        /// paused reader's own format.
+        /// </summary>
+        private int m_bitDepth = 8;
+        private int m_channels = 1;
+
         // Assigned Radio Managed
         private int  m_iAssignedRadio = 0;
 
@@ -658,7 +667,13 @@ namespace PrinoTo
 
             // Calculate the discrepancy in samples
 
-            long discrepancySamples = (long)(audioReader.WaveFormat.AverageBytesPerSecond * pauseDuration);
+            m_sampleRate = audioReader.WaveFormat.SampleRate;
+
+            m_channels = audioReader.WaveFormat.Channels;
+
+            m_bitDepth = audioReader.WaveFormat.BitsPerSample;
+
+            long discrepancySamples = (long)(m_sampleRate * m_channels * (m_bitDepth / 8) * pauseDuration);
 
             discrepancySamples -= discrepancySamples % audioReader.WaveFormat.BlockAlign;   // whole sample frames
 
