@@ -58,14 +58,14 @@ namespace WelroVio.Tests
             TestEnv.Init();
             DataStorage data = new DataStorage();
             data.MasterLog.IsMaster = true;
-            string tag = System.Guid.NewGuid().ToString("N");
-            for (int i = 0; i < 20; i++) data.MasterLog.Report(RPT.ERROR, RPT.INFO, tag);
+            // Longer than the rest of a line, so the file reaches its awaited size only with all 20.
+            string tag = System.Guid.NewGuid().ToString("N").PadRight(1000, '-');
             string path = data.GetFilePath("debug.log");
-            Assert.True(TestEnv.WaitFor(() =>
-            {
-                using (StreamReader r = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                    return Regex.Matches(r.ReadToEnd(), tag).Count == 20;
-            }));
+            long before = new FileInfo(path).Length;
+            for (int i = 0; i < 20; i++) data.MasterLog.Report(RPT.ERROR, RPT.INFO, tag);
+            // Not opened until then: under Mono a reader holding the file open refuses the next writer.
+            Assert.True(TestEnv.WaitFor(() => new FileInfo(path).Length >= before + 20 * tag.Length));
+            Assert.Equal(20, Regex.Matches(File.ReadAllText(path), tag).Count);
         }
 
         [Fact]
