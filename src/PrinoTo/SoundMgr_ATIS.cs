@@ -379,7 +379,7 @@ namespace PrinoTo
 
 
 
-            while (m_IsATIS_Playing && (m_atisThread == Thread.CurrentThread))
+            while (m_IsATIS_Playing)
 
             {
 
